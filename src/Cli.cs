@@ -44,7 +44,7 @@ namespace PcCleaner
                     break;
                 case "sensors":
                 {
-                    string err; List<LhmSensor> all = EmbeddedLib.Read(out err);
+                    string err; List<LhmSensor> all = LhmBridge.Read(out err);
                     sb.AppendLine("=== 传感器（LibreHardwareMonitor，内置）===");
                     sb.AppendLine("条数：" + all.Count + (string.IsNullOrEmpty(err) ? "" : "\u3000错误：" + err));
                     for (int i = 0; i < all.Count; i++)

@@ -24,6 +24,7 @@ namespace PcCleaner
             if (args.Length >= 1)
             {
                 string mode0 = args[0].ToLowerInvariant();
+                if (mode0 == "--cli") { Environment.ExitCode = Cli.Run(args); return; }
                 if (mode0 == "--install")
                 {
                     // A second argument that starts with "-" is taken as a flag, not an install

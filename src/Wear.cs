@@ -101,7 +101,7 @@ namespace PcCleaner
             if (!granted) return;
 
             string err;
-            List<LhmSensor> sensors = EmbeddedLib.Read(out err);
+            List<LhmSensor> sensors = LhmBridge.Read(out err);
             if (sensors.Count == 0) return;
 
             // LHM 的标签是型号牌上的文字，形如 “ORICO-M550-512G-M.2_2280/Storage”，
