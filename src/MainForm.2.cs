@@ -475,7 +475,7 @@ namespace PcCleaner
             try
             {
                 string err;
-                List<LhmSensor> rows = EmbeddedLib.Read(out err);
+                List<LhmSensor> rows = LhmBridge.Read(out err);
                 listSensor.BeginUpdate();
                 listSensor.Items.Clear();
                 for (int i = 0; i < rows.Count; i++)
@@ -596,7 +596,7 @@ namespace PcCleaner
                 // Read runs on the background thread because it can be slow. Code below reads
                 // rows.Count without a check, so Read has to return a list even when it fails and
                 // pass the reason through err.
-                List<LhmSensor> rows = EmbeddedLib.Read(out err);
+                List<LhmSensor> rows = LhmBridge.Read(out err);
                 try
                 {
                     this.BeginInvoke((Action)(delegate()

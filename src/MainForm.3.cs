@@ -25,7 +25,7 @@ namespace PcCleaner
                 "LibreHardwareMonitor（MPL-2.0）：\n\n" +
                 "· 它需要加载一个内核驱动来读 CPU 硬件寄存器（这是读核心温度的唯一办法）；\n" +
                 "· 只在本机读取，**不联网、不上传**；\n" +
-                "· 库文件随程序提供，同意后解压到：\n   " + EmbeddedLib.Dir + "\n" +
+                "· 库文件随程序提供，同意后解压到：\n   " + OptionalPack.Dir + "\n" +
                 "· 不同意也没关系：其它功能（清理/加速/硬件参数）完全不受影响。\n\n" +
                 "是否启用？";
             // A non-interactive call never prompts, so without stored consent it always returns

@@ -365,7 +365,7 @@ namespace PcCleaner
                 long bytes = 0;
                 for (int i = 0; i < t.Paths.Length; i++)
                 {
-                    bytes += Scanner.DirSize(t.Paths[i]);
+                    bytes += FastScan.MeasureTree(t.Paths[i]);
                 }
                 lock (gate)
                 {
@@ -432,9 +432,9 @@ namespace PcCleaner
                 // 1048576 is the number of bytes in a MiB, and the cast truncates. For example,
                 // 3,221,225,472 bytes gives 3072 MB and 1,000,000 bytes gives 0.
                 garbageMb = (int)(total / 1048576);
-                int memPct = NativeMethods.GetMemLoad();
+                int memPct = MemCleaner.Snapshot().LoadPercent;
                 int trash = 0; long trashBytes = 0;
-                StartupInfo.TrashCount(out trash, out trashBytes);
+                StartupManager.TrashCount(out trash, out trashBytes);
                 // mem is taken before cleaning and then compared with the reading after the memory
                 // boost to get the memory gain.
                 long mem = TryGetMemoryStatus();
@@ -459,19 +459,19 @@ namespace PcCleaner
                 foreach (var target in chosen)
                 {
                     SetStatus(String.Format("清理「{0}」中 ...", target.Name));
-                    freedTotal += CleanPaths(target.Paths);
+                    freedTotal += DiskCleaner.Clean(target, (string s) => LogRaw("  " + s));
                     cleanedCount++;
                 }
                 SetStatus("内存加速中 ...");
-                StartupInfo.BoostMemoryNow();
+                MemCleaner.Clean((string s) => LogRaw("  " + s), MemCleaner.StrengthFromConfig());
                 long after = TryGetMemoryStatus();
-                int afterPct = NativeMethods.GetMemLoad();
+                int afterPct = MemCleaner.Snapshot().LoadPercent;
                 // Only a positive change in memory is added to the bytes freed from files. For
                 // example, 500 MB of files plus a 200 MB memory gain reports 700 MB, while a
                 // memory drop adds nothing.
                 int recoveredMb = (int)((freedTotal + (after - mem > 0 ? (after - mem) : 0)) / 1048576);
-                // This clamps a negative total, which can happen if CleanPaths reports negative
-                // counts or the int cast overflows, so the figure shown never goes below 0.
+                // This clamps a negative total, which can happen if the int cast overflows, so the
+                // figure shown never goes below 0.
                 if (recoveredMb < 0) recoveredMb = 0;
                 SetCheckStatus("一键体检与清理完成", String.Format("共释放约 {0} MB · 内存 {1}% → {2}%", recoveredMb, memPct, afterPct));
                 sb.AppendLine();

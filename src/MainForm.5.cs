@@ -220,9 +220,14 @@ namespace PcCleaner
             // 在后台线程执行，避免界面卡死。
             RunAsync(() =>
             {
-                MemoryProfiles.MarkBoost(fromTray);
-                Log("正在加速内存 ...");
-                Log("内存加速完成");
+                int strength = MemCleaner.StrengthFromConfig();
+                Log("正在加速内存（" + MemCleaner.StrengthName(strength) + "）...");
+                MemoryCleanReport rep = MemCleaner.Clean((string s) => LogRaw("  " + s), strength);
+                string msg = "已释放 " + Util.Fmt(rep.FreedBytes) + "，占用 " + rep.Before.LoadPercent + "% → " + rep.After.LoadPercent + "%";
+                BeginInvoke((Action)(() => { lblFreed.Text = msg; UpdateMemoryUi(rep.After); }));
+                // 从托盘发起时窗口不在眼前，用气泡告诉结果
+                if (fromTray) ShowBalloon("内存加速完成", msg);
+                Log("内存加速完成：" + msg);
             });
         }
 
@@ -353,13 +358,14 @@ namespace PcCleaner
                     SetStatus("正在清理 · " + t.Name);
                     Log("清理：" + t.Name);
                     StringBuilder sb = new StringBuilder();
+                    long measured = t.Size;   // Clean 结束时会把 Size 重测成剩余体积
                     bool ok = DiskCleaner.Execute(t, (string s) => { if (sb.Length > 0) sb.AppendLine(); sb.Append(s); });
                     if (sb.Length > 0) LogRaw(sb.ToString());
                     if (ok)
                     {
                         // Freed bytes come from the measured Size, so a successful item measured
                         // at 0 adds nothing to the total.
-                        okCount++; doneBytes += t.Size;
+                        okCount++; doneBytes += measured;
                     }
                 }
                 long _donebytes = doneBytes;
@@ -759,6 +765,8 @@ namespace PcCleaner
                     Log("");
                 }));
             });
+            // The worker turns it off again when the analysis ends.
+            if (btnCancel != null) btnCancel.Enabled = true;
         }
 
         private void RequestCancelAnalyze()

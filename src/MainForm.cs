@@ -195,6 +195,8 @@ namespace PcCleaner
             // This runs after the tray decision, so the install prompt appears whether the window
             // is shown or hidden.
             MaybeOfferInstall();     // 首次运行询问是否安装到本机
+            // 匿名使用统计：窗口起来后发一次（是否发送由它自己看设置）
+            if (!Runtime.SelfTest) Online.MaybeHeartbeatAsync();
 
             // 需要时续跑上次的清理列表
             if (Runtime.ResumeClean)

@@ -18,7 +18,8 @@ namespace PcCleaner
     /// </summary>
     internal static class Online
     {
-        internal const string BaseUrl = "https://soft.vendor.example";
+        /// <summary>官网地址；settings.ini 里的 server= 可以把它指到别处（如本机上的替身站点）。</summary>
+        internal static string BaseUrl { get { return Config.GetValue("server", "https://soft.vendor.example"); } }
         internal const string ProductSlug = "cleaner";
 
         private static bool _tlsReady;
@@ -39,7 +40,7 @@ namespace PcCleaner
             catch { }
         }
 
-        internal static string UserAgent { get { return "LORRONEX-Cleaner/" + MainForm.VersionText; } }
+        internal static string UserAgent { get { return "LORRONEX-Cleaner/" + AppInfo.VersionText; } }
 
         /// <summary>
         /// 匿名机器 ID：主卷序列号 + CPU 标识 + MachineGuid 三者哈希，**取前 16 位**（8 字节）。
@@ -146,7 +147,7 @@ namespace PcCleaner
                 string os = OsText();
                 // machine_id / hardware_id 同值保存。
                 string json = "{\"product\":\"" + ProductSlug + "\",\"machine_id\":\"" + mid +
-                    "\",\"hardware_id\":\"" + mid + "\",\"version\":\"" + MainForm.VersionText +
+                    "\",\"hardware_id\":\"" + mid + "\",\"version\":\"" + AppInfo.VersionText +
                     "\",\"os\":\"" + EscapeJson(os) + "\"}";
                 string resp; int code;
                 if (!Post(BaseUrl + "/api/client/v1/heartbeat", "application/json", json, out code, out resp))
@@ -277,7 +278,7 @@ namespace PcCleaner
         internal static string DiagnosticsText()
         {
             StringBuilder sb = new StringBuilder();
-            try { sb.AppendLine("程序版本: " + MainForm.VersionText); } catch { }
+            try { sb.AppendLine("程序版本: " + AppInfo.VersionText); } catch { }
             try { sb.AppendLine("系统: " + OsText()); } catch { }
             // Each line is attempted separately so one failing probe does not drop the rest of the
             // report.

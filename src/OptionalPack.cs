@@ -12,8 +12,8 @@ namespace PcCleaner
     /// </summary>
     internal static class OptionalPack
     {
-        internal const string Url =
-          "https://soft.vendor.example/static/downloads/LibreHardwareMonitor.zip";
+        /// <summary>官网（Online.BaseUrl，可由 settings.ini 的 server= 改指）上的组件包。</summary>
+        internal static string Url { get { return Online.BaseUrl + "/static/downloads/LibreHardwareMonitor.zip"; } }
         /// <summary>
         /// Uppercase hex without separators, matching BitConverter output after removing the
         /// dashes; the comparison ignores case.
@@ -149,7 +149,7 @@ namespace PcCleaner
                 try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12; }
                 catch { }
                 HttpWebRequest r = (HttpWebRequest)WebRequest.Create(Url);
-                r.UserAgent = "LORRONEX-Cleaner/" + MainForm.VersionText;
+                r.UserAgent = "LORRONEX-Cleaner/" + AppInfo.VersionText;
                 r.Timeout = 30000; r.ReadWriteTimeout = 60000;
                 using (HttpWebResponse resp = (HttpWebResponse)r.GetResponse())
                 {

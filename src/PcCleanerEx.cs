@@ -590,6 +590,15 @@ namespace PcCleaner
             return freed;
         }
 
+        /// <summary>
+        /// 清理一项（同 Clean）。Clean 自己吞掉逐个文件的失败，所以只有它抛出异常才算没做成。
+        /// </summary>
+        internal static bool Execute(CleanTarget t, Action<string> log)
+        {
+            try { Clean(t, log); return true; }
+            catch (Exception ex) { if (log != null) log("  清理失败：" + t.Name + "，" + ex.Message); return false; }
+        }
+
         private const uint SHERB_NOCONFIRMATION = 0x00000001;
         private const uint SHERB_NOPROGRESSUI = 0x00000002;
         private const uint SHERB_NOSOUND = 0x00000004;
@@ -985,8 +994,9 @@ namespace PcCleaner
                     "无法提权", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;
             }
-            // The caller must treat false after a successful relaunch as "stop", because the
-            // elevated copy now does the work.
+            // The elevated copy now does the work: this copy exits, which releases the
+            // single-instance mutex the elevated copy waits for.
+            Application.Exit();
             return false; // 新进程已经拉起，旧进程不需要做清理
         }
     }

@@ -18,13 +18,13 @@ namespace PcCleaner
         [STAThread]
         private static void Main(string[] args)
         {
+            if (args.Length >= 1 && args[0].ToLowerInvariant() == "--cli") { Environment.ExitCode = Cli.Run(args); return; }
             System.Windows.Forms.Application.EnableVisualStyles();
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
 
             if (args.Length >= 1)
             {
                 string mode0 = args[0].ToLowerInvariant();
-                if (mode0 == "--cli") { Environment.ExitCode = Cli.Run(args); return; }
                 if (mode0 == "--install")
                 {
                     // A second argument that starts with "-" is taken as a flag, not an install
@@ -54,8 +54,9 @@ namespace PcCleaner
             //   然后第二个实例退出。
             if (!ClaimSingleInstance())
             {
-                // The second instance only wakes the first one and exits, passing on no arguments,
-                // so flags like --resume-clean reach a running instance nothing.
+                // The second instance only wakes the first one and exits, passing on no arguments.
+                // A --resume-clean copy gets here only when the copy that elevated it has not
+                // exited within the wait in ClaimSingleInstance.
                 SignalExistingInstance();
                 return;
             }
@@ -91,7 +92,8 @@ namespace PcCleaner
                 bool createdNew;
                 _mutex = new System.Threading.Mutex(true, MutexName, out createdNew);
                 // The mutex is kept unreleased here on purpose; the caller exits immediately.
-                if (!createdNew) return false;
+                // The elevated --resume-clean copy first waits for the copy that started it to exit.
+                if (!createdNew && !(Runtime.ResumeClean && _mutex.WaitOne(15000))) return false;
                 // 建好显示事件（自动复位：WaitOne 被触发一次就清零，避免重复召回窗口）。
                 _showSignal = new System.Threading.EventWaitHandle(false,
                     System.Threading.EventResetMode.AutoReset, ShowEventName);

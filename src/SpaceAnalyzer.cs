@@ -404,9 +404,9 @@ internal static class SpaceAnalyzer
             if (!Directory.Exists(p)) continue;
             long sz = DirSize(p, 32);
             // Only SoftwareDistribution, Logs and Temp are marked as cleanable; every other listed
-            // subfolder is marked as required.
+            // subfolder is 「系统必需」, the verdict CleanActionText refuses to clean.
             bool must = !(kids[i] == "SoftwareDistribution" || kids[i] == "Logs" || kids[i] == "Temp");
-            string stab = kids[i] == "WinSxS" ? "必需" : (must ? "必需" : "可清理");
+            string stab = must ? "系统必需" : "可清理";
             wlist.Add(new SpaceItem(kids[i], p, sz, stab, ""));
             rep.WindowsDetail.Add(new SpaceCategory(kids[i], sz, must ? C1 : C4, must ? "必需" : "可清理"));
             if (progress != null) progress(45 + (int)(10.0 * (i + 1) / kids.Length));
