@@ -21,7 +21,7 @@ python3 "$top/stubs/lhm_server.py" 8085 >"$HOME/site/lhm.log" 2>&1 & pids+=($!)
 trap 'kill "${pids[@]}" 2>/dev/null || true' EXIT
 sleep 0.5
 cd "$HOME"
-if [ -z "${DISPLAY:-}" ] && [ "${1:-}" != "--cli" ]; then
+if [ -z "${DISPLAY:-}" ]; then
   xvfb-run -a mono "$exe" "$@"
 else
   mono "$exe" "$@"
