@@ -78,11 +78,11 @@ namespace PcCleaner
                                     string loc = k.GetValue("InstallLocation") as string;
                                     if (string.IsNullOrEmpty(loc)) continue;
                                     string val = loc.ToLowerInvariant().TrimEnd('\\');
-                                    // Both sides are trimmed of the trailing backslash, so an
+                                    // The location gets its trailing backslash back, so an
                                     // InstallLocation equal to the folder itself matches as well
-                                    // as any subfolder. Matches only set flags; nothing is added
-                                    // to the removal lists.
-                                    if (!val.StartsWith(low.TrimEnd('\\'), StringComparison.Ordinal)) continue;
+                                    // as any subfolder, but a sibling such as C:\App2 does not.
+                                    // Matches only set flags; nothing is added to the removal lists.
+                                    if (!(val + "\\").StartsWith(low, StringComparison.Ordinal)) continue;
                                     p.Registered = true;
                                     p.RegisteredName = k.GetValue("DisplayName") as string;
                                 }

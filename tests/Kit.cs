@@ -79,7 +79,11 @@ namespace PcCleaner.Tests
             psi.RedirectStandardOutput = true;
             psi.RedirectStandardError = true;
             Process p = Process.Start(psi);
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { p.Kill(); } catch { } };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            EventHandler stop = (s, e) => { try { p.Kill(); } catch { } };
+            AppDomain.CurrentDomain.ProcessExit += stop;
+            AppDomain.CurrentDomain.DomainUnload += stop;
             return p;
         }
 
