@@ -8,7 +8,7 @@ command -v xvfb-run >/dev/null || need="$need xvfb xauth"
 command -v gcc >/dev/null || need="$need gcc"
 command -v python3 >/dev/null || need="$need python3"
 [ -e /usr/lib/libgdiplus.so ] || [ -e /usr/lib/libgdiplus.so.0 ] || ls /usr/lib/*/libgdiplus.so* >/dev/null 2>&1 || need="$need libgdiplus"
-fc-list 2>/dev/null | grep -qi "WenQuanYi Micro Hei" || need="$need fonts-wqy-microhei"
+fc-list 2>/dev/null | grep -i "WenQuanYi Micro Hei" >/dev/null || need="$need fonts-wqy-microhei"
 if [ -n "$need" ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $need >/dev/null
 fi

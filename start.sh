@@ -8,6 +8,7 @@ set -euo pipefail
 top=$(cd "$(dirname "$0")" && pwd)
 exe="$top/src/bin/Debug/net48/symeria.exe"
 [ -f "$exe" ] && [ -f "$top/src/bin/Debug/net48/System.Management.dll" ] || bash "$top/build.sh" >&2
+unset XDG_DATA_HOME XDG_CONFIG_HOME XDG_CACHE_HOME
 export HOME="${SYMERIA_HOME:-$(mktemp -d)}"
 export TMPDIR="${SYMERIA_TMP:-$(mktemp -d)}"
 export MONO_REGISTRY_PATH="$HOME/.mono/registry" MONO_IOMAP=all PATH="$top/stubs:$PATH"

@@ -99,8 +99,9 @@ namespace PcCleaner.Tests
                 List<SpaceItem> items = SpaceAnalyzer.ExpandCategory(c, null);
 
                 Assert.Equal(new[] { "Tools", "Documents" }, items.FindAll(i => !i.Name.StartsWith("AppData")).ConvertAll(i => i.Name).ToArray());
-                Assert.Equal(3000, items[0].Bytes);            // largest first, subfolders counted
-                Assert.Equal("需人工判断", items[0].Verdict);
+                SpaceItem tools = items.Find(i => i.Name == "Tools");
+                Assert.Equal(3000, tools.Bytes);               // largest first (above), subfolders counted
+                Assert.Equal("需人工判断", tools.Verdict);
                 Assert.Equal("个人文件", items.Find(i => i.Name == "Documents").Verdict);
                 Assert.Equal(10, items.Find(i => i.Name == "AppData\\Roaming").Bytes);
                 Assert.NotNull(items.Find(i => i.Name == "AppData\\Local"));

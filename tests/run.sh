@@ -9,6 +9,7 @@ dotnet build tests/symeria.Tests.csproj -nologo -v q -clp:ErrorsOnly
 out="$top/tests/bin/Debug/net48"
 cp src/bin/Debug/net48/System.Management.dll src/bin/Debug/net48/libshell32.dll.so "$out/"
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
+unset XDG_DATA_HOME XDG_CONFIG_HOME XDG_CACHE_HOME
 export HOME="$(mktemp -d)" TMPDIR="$(mktemp -d)"
 export MONO_REGISTRY_PATH="$HOME/.mono/registry" MONO_IOMAP=all PATH="$top/stubs:$PATH" SYMERIA_TOP="$top"
 cd "$HOME"
