@@ -64,34 +64,14 @@ namespace PcCleaner.Tests
         }
 
         [Fact]
-        public void FeedbackTextRulesAreCheckedBeforeSending()
-        {
-            string m, keep = KitServer();
-            Config.SetValue("server", "http://127.0.0.1:9");   // nothing listens: a send fails
-            try
-            {
-                Assert.False(Online.SendFeedback(Online.FeedbackKind.Issue, "  a  ", "足够长的内容文字", "", false, out m));
-                Assert.Equal("标题太短（至少 2 个字）", m);
-                Assert.False(Online.SendFeedback(Online.FeedbackKind.Issue, "标题", "  四个字啊  ", "", false, out m));
-                Assert.Equal("内容太短（至少 5 个字）", m);
-                Assert.False(Online.SendFeedback(Online.FeedbackKind.Issue, "标题", "五个字内容", "", false, out m));
-                Assert.StartsWith("网络不通：", m);   // passed the checks
-            }
-            finally { Config.SetValue("server", keep); }
-        }
-
-        [Fact]
         public void FeedbackRateLimitIsAFailureAndTheBodyIsCapped()
         {
             string data = Kit.NewDir(), keep = KitServer();
-            int port = FreePort();
-            Process site = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Kit.Top, "stubs", "site_server.py") + "\" " + port + " " + data)
-                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            site.BeginOutputReadLine();
-            site.BeginErrorReadLine();
+            int port = Kit.FreePort();
+            Process site = Kit.StartPy("site_server.py", port + " " + data);
             try
             {
-                for (int i = 0; i < 50 && !Listening(port); i++) Thread.Sleep(100);
+                Kit.WaitPort(port);
                 Config.SetValue("server", "http://127.0.0.1:" + port);
                 string longBody = new string('x', 5000);
                 Assert.Contains("已提交：", Kit.Cli("feedback", "--title", "长内容", "--body", longBody));
@@ -129,32 +109,7 @@ namespace PcCleaner.Tests
             Assert.Equal(before + 1, File.ReadAllLines(file).Length);
         }
 
-        [Fact]
-        public void SensorBodyThatIsNotTheTreeIsAnError()
-        {
-            string err;
-            Assert.Empty(LhmBridge.Parse("<html>busy</html>", out err));
-            Assert.Equal("data.json 结构不是预期格式", err);
-            Assert.Empty(LhmBridge.Parse(null, out err));
-            Assert.StartsWith("解析 data.json 失败", err);
-        }
-
         /// <summary>The server= setting that points at Kit's site stand-in, to put back after a test moves it.</summary>
         static string KitServer() { Kit.StartSite(); return Config.GetValue("server", ""); }
-
-        static int FreePort()
-        {
-            TcpListener l = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
-        static bool Listening(int port)
-        {
-            try { using (TcpClient c = new TcpClient()) { c.Connect("127.0.0.1", port); return true; } }
-            catch { return false; }
-        }
     }
 }

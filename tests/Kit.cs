@@ -72,7 +72,7 @@ namespace PcCleaner.Tests
             if (_lhm == null && !Listening(8085)) { _lhm = StartPy("lhm_server.py", "8085"); WaitPort(8085); }
         }
 
-        static Process StartPy(string script, string args)
+        internal static Process StartPy(string script, string args)
         {
             ProcessStartInfo psi = new ProcessStartInfo("python3", "\"" + Path.Combine(Top, "stubs", script) + "\" " + args);
             psi.UseShellExecute = false;
@@ -87,7 +87,7 @@ namespace PcCleaner.Tests
             return p;
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             TcpListener l = new TcpListener(System.Net.IPAddress.Loopback, 0);
             l.Start();
@@ -102,7 +102,7 @@ namespace PcCleaner.Tests
             catch { return false; }
         }
 
-        static void WaitPort(int port)
+        internal static void WaitPort(int port)
         {
             for (int i = 0; i < 100 && !Listening(port); i++) Thread.Sleep(100);
         }
