@@ -383,6 +383,11 @@ namespace PcCleaner
 
         void SetCheckStatus(string title, string sub)
         {
+            if (InvokeRequired)
+            {
+                try { BeginInvoke((Action<string, string>)SetCheckStatus, title, sub); } catch { }
+                return;
+            }
             // Like SetFbStatus, this tolerates controls that do not exist and swallows errors.
             try
             {
@@ -394,6 +399,11 @@ namespace PcCleaner
 
         void AppendCheckReport(string text)
         {
+            if (InvokeRequired)
+            {
+                try { BeginInvoke((Action<string>)AppendCheckReport, text); } catch { }
+                return;
+            }
             try
             {
                 if (txtCheckReport != null) txtCheckReport.AppendText(text);

@@ -337,6 +337,9 @@ namespace PcCleaner.Tests
                 {
                     ListView lv = F<ListView>(f, "listStartup");
                     Func<ListViewItem> row = () => lv.Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == name);
+                    // Opening the page starts its own background load; Mono's registry is not safe to read from two threads at once.
+                    F<TabControl>(f, "tabs").SelectedIndex = 3;
+                    Assert.True(Pump(() => !F<bool>(f, "startupBusy")));
                     f.StartupForTest();
                     Assert.Equal("已启用", row().SubItems[1].Text);
 

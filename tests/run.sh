@@ -14,7 +14,13 @@ export HOME="$(mktemp -d)" TMPDIR="$(mktemp -d)"
 export MONO_REGISTRY_PATH="$HOME/.mono/registry" MONO_IOMAP=all PATH="$top/stubs:$PATH" SYMERIA_TOP="$top"
 cd "$HOME"
 rc=0
-xvfb-run -a mono "$runner" "$out/symeria.Tests.dll" -parallel none -noshadow -xml "$HOME/results.xml" "$@" || rc=$?
+# Xvfb of its own, used once it says (through -displayfd) that it takes connections.
+Xvfb -displayfd 3 -screen 0 1280x1024x24 -nolisten tcp 3>"$HOME/display" 2>/dev/null &
+xvfb=$!
+trap 'kill $xvfb 2>/dev/null || true' EXIT
+for i in $(seq 100); do [ -s "$HOME/display" ] && break; sleep 0.1; done
+export DISPLAY=":$(cat "$HOME/display")"
+mono "$runner" "$out/symeria.Tests.dll" -parallel none -noshadow -xml "$HOME/results.xml" "$@" || rc=$?
 python3 - "$HOME/results.xml" <<'PY' || true
 import sys, xml.etree.ElementTree as ET
 a = ET.parse(sys.argv[1]).getroot().find("assembly")
