@@ -299,6 +299,9 @@ namespace PcCleaner.Tests
             {
                 WithForm((f, boxes) =>
                 {
+                    // As with the startup page: the page's own background ranking lands first.
+                    F<TabControl>(f, "tabs").SelectedIndex = 4;
+                    Assert.True(Pump(() => !F<bool>(f, "memBusy")));
                     f.MemoryForTest();
                     ListView lv = F<ListView>(f, "listMemTop");
                     long[] ws = lv.Items.Cast<ListViewItem>().Select(i => ((ProcessMemInfo)i.Tag).WorkingSet).ToArray();
@@ -337,7 +340,7 @@ namespace PcCleaner.Tests
                 {
                     ListView lv = F<ListView>(f, "listStartup");
                     Func<ListViewItem> row = () => lv.Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == name);
-                    // Opening the page starts its own background load; Mono's registry is not safe to read from two threads at once.
+                    // Opening the page starts its own background load, which must land before the test's rows.
                     F<TabControl>(f, "tabs").SelectedIndex = 3;
                     Assert.True(Pump(() => !F<bool>(f, "startupBusy")));
                     f.StartupForTest();
