@@ -14,8 +14,9 @@ export HOME="$(mktemp -d)" TMPDIR="$(mktemp -d)"
 export MONO_REGISTRY_PATH="$HOME/.mono/registry" MONO_IOMAP=all PATH="$top/stubs:$PATH" SYMERIA_TOP="$top"
 cd "$HOME"
 rc=0
-# Xvfb of its own, used once it says (through -displayfd) that it takes connections.
-Xvfb -displayfd 3 -screen 0 1280x1024x24 -nolisten tcp 3>"$HOME/display" 2>/dev/null &
+# Xvfb of its own, used once it says (through -displayfd) that it takes connections; -noreset keeps
+# it from resetting (and refusing connections for a moment) each time a program started by a test exits.
+Xvfb -displayfd 3 -screen 0 1280x1024x24 -nolisten tcp -noreset 3>"$HOME/display" 2>/dev/null &
 xvfb=$!
 trap 'kill $xvfb 2>/dev/null || true' EXIT
 for i in $(seq 100); do [ -s "$HOME/display" ] && break; sleep 0.1; done
