@@ -442,9 +442,22 @@ namespace PcCleaner
                 // 1048576 is the number of bytes in a MiB, and the cast truncates. For example,
                 // 3,221,225,472 bytes gives 3072 MB and 1,000,000 bytes gives 0.
                 garbageMb = (int)(total / 1048576);
-                int memPct = MemCleaner.Snapshot().LoadPercent;
+                MemoryInfo memNow = MemCleaner.Snapshot();
+                int memPct = memNow.LoadPercent;
                 int trash = 0; long trashBytes = 0;
                 StartupManager.TrashCount(out trash, out trashBytes);
+                int startupTotal = StartupManager.Load().Count;
+                // The three cards take the figures just measured, in HealthForTest's forms, on the UI thread.
+                try
+                {
+                    BeginInvoke((Action)delegate
+                    {
+                        lblGarbageVal.Text = Util.Fmt(total);
+                        lblMemVal.Text = memPct + "%（可用 " + memNow.AvailGB.ToString("0.0") + " GB）";
+                        lblStartupVal.Text = trash + " / " + startupTotal + " 项可禁用";
+                    });
+                }
+                catch { }
                 // mem is taken before cleaning and then compared with the reading after the memory
                 // boost to get the memory gain.
                 long mem = TryGetMemoryStatus();

@@ -507,7 +507,8 @@ namespace PcCleaner
             // The path is lowercased, so the suffix checks below ignore case.
             string path = (it.Path ?? "").ToLowerInvariant();
             string verdict = it.Verdict ?? "";
-            if (verdict.StartsWith("系统必需", StringComparison.Ordinal)) return null;
+            // 「未归类空间」(系统占用) is no folder: space that no folder accounts for.
+            if (verdict.StartsWith("系统必需", StringComparison.Ordinal) || verdict.StartsWith("系统占用", StringComparison.Ordinal)) return null;
             // Items already marked cleaned get null here, so after a clean the button switches to
             // "not cleanable" for that row.
             if (verdict.StartsWith("已清理", StringComparison.Ordinal)) return null;

@@ -22,8 +22,9 @@ namespace PcCleaner
             // The size is measured before anything is removed, so it reports what the removal will
             // free.
             p.Bytes = SpaceAnalyzer.DirSize(dir, 32);
-            // The trailing backslash keeps the prefix test at line 39 from matching a sibling
-            // folder. For example, C:\App\ must not match C:\App2\x.exe.
+            // The trailing backslash keeps the process, uninstall-entry, Run-value, shortcut, task
+            // and service checks from matching a sibling folder. For example, C:\App\ must not
+            // match C:\App2\x.exe.
             string low = dir.ToLowerInvariant();
             if (!low.EndsWith("\\")) low += "\\";
 
@@ -94,13 +95,13 @@ namespace PcCleaner
             }
 
             // 2) 注册表「开机自启」项（Run / RunOnce 里命令指向该目录的）
-            FindRunKeys(dir, p);
+            FindRunKeys(low, p);
             // 3) 启动文件夹里的快捷方式
-            FindStartupFolder(dir, p);
+            FindStartupFolder(low, p);
             // 4) 计划任务（XML 内容里含该目录路径）
-            FindScheduledTasks(dir, p);
+            FindScheduledTasks(low, p);
             // 5) Windows 服务（ImagePath 含该目录路径）
-            FindServices(dir, p);
+            FindServices(low, p);
             return p;
         }
 

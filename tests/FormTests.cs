@@ -211,9 +211,13 @@ namespace PcCleaner.Tests
                 TextBox report = F<TextBox>(f, "txtCheckReport");
                 Assert.Contains("· C 盘垃圾：可释放 " + Util.Fmt(bytes), report.Text);
 
+                foreach (string c in new[] { "lblGarbageVal", "lblMemVal", "lblStartupVal" }) F<Label>(f, c).Text = "—";
                 Click(F<Control>(f, "btnCheckScan"));
                 Assert.True(Pump(() => !Busy(f) && report.Text.Contains("只体检不删除")));
                 Assert.Contains("C 盘垃圾：约 3 MB", report.Text);
+                Assert.Equal(Util.Fmt(bytes), F<Label>(f, "lblGarbageVal").Text);
+                Assert.Contains("%（可用 ", F<Label>(f, "lblMemVal").Text);
+                Assert.EndsWith("项可禁用", F<Label>(f, "lblStartupVal").Text);
                 Assert.Empty(boxes);
             });
             Assert.Equal(2, Directory.GetFiles(temp, "*", SearchOption.AllDirectories).Length);

@@ -79,6 +79,7 @@ namespace PcCleaner.Tests
             Assert.Null(act("C:\\Windows\\WinSxS", "系统必需"));
             Assert.Null(act("C:\\Windows\\System32", "系统必需"));
             Assert.Null(act("C:\\Windows\\Temp", "已清理"));
+            Assert.Null(act("—", "系统占用"));                      // 未归类空间: no folder
             Assert.Null(rootAct("pagefile.sys"));
             Assert.Null(rootAct("Recovery"));
             Assert.StartsWith("清空回收站", rootAct("$Recycle.Bin"));

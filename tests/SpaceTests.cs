@@ -14,6 +14,7 @@ namespace PcCleaner.Tests
     {
         const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
         const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        const string ServicesKey = @"SYSTEM\CurrentControlSet\Services";
 
         static void Put(string path, int bytes, DateTime when)
         {
@@ -136,7 +137,7 @@ namespace PcCleaner.Tests
             Put(Path.Combine(dir, "app.exe"), 500, DateTime.Now);
             Put(Path.Combine(dir, "lib", "x.dll"), 300, DateTime.Now);
             string val = "tparts_" + Path.GetFileName(dir);
-            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RunKey)) k.SetValue(val, "\"" + dir + "/app.exe\" --tray");
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RunKey)) k.SetValue(val, "\"" + dir + "\\app.exe\" --tray");
             try
             {
                 RemovalPlan p = ProgramRemover.BuildPlan(dir);
@@ -194,10 +195,24 @@ namespace PcCleaner.Tests
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(UninstallKey + "\\" + entry))
                     k.SetValue("InstallLocation", Path.GetDirectoryName(dir));
                 Assert.True(ProgramRemover.BuildPlan(dir).CanJustRecycle);
+
+                // Run values and services count when their command is inside the folder; a sibling's
+                // (Tool2\t.exe) are not in the plan.
+                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RunKey))
+                {
+                    k.SetValue(entry, "\"" + dir + "\\t.exe\" --tray");
+                    k.SetValue(entry + "2", "\"" + dir + "2\\t.exe\" --tray");
+                }
+                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(ServicesKey + "\\" + entry)) k.SetValue("ImagePath", dir + "\\t.exe");
+                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(ServicesKey + "\\" + entry + "2")) k.SetValue("ImagePath", dir + "2\\t.exe");
+                Assert.Equal(new[] { "注册表启动项 " + entry, "服务 " + entry },
+                    ProgramRemover.BuildPlan(dir).Autos.ConvertAll(a => a.Kind + " " + (a.ValueName ?? a.ServiceName)));
             }
             finally
             {
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(UninstallKey)) k.DeleteSubKeyTree(entry, false);
+                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RunKey)) { k.DeleteValue(entry, false); k.DeleteValue(entry + "2", false); }
+                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(ServicesKey)) { k.DeleteSubKeyTree(entry, false); k.DeleteSubKeyTree(entry + "2", false); }
             }
         }
     }
