@@ -96,7 +96,7 @@ namespace PcCleaner.Tests
         public void PlanFindsRegistrationAndRunValuesIntoTheFolder()
         {
             // Processes are not checked: BuildPlan matches module paths against dir + "\" (Windows
-            // separators), which no Linux path has.
+            // separators), which no Linux path has; the Run value is written with one.
             string dir = Path.Combine(Kit.NewDir(), "Tool");
             Directory.CreateDirectory(dir);
             File.WriteAllBytes(Path.Combine(dir, "tool.exe"), new byte[5 * 1024]);
@@ -104,7 +104,7 @@ namespace PcCleaner.Tests
             string uninst = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + id;
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RunKey))
             {
-                k.SetValue(id, "\"" + dir + "/tool.exe\" --bg");
+                k.SetValue(id, "\"" + dir + "\\tool.exe\" --bg");
                 k.SetValue(id + "x", "\"/elsewhere/other.exe\"");
             }
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(uninst))
