@@ -260,7 +260,7 @@ namespace PcCleaner
     }
 
     /// <summary>One thing the program has put aside and can still restore.</summary>
-    sealed class StatusRow { internal string Kind, Name, Origin, KeptAt; }
+    sealed class StatusRow { }
 
     // 程序放在一边、还能恢复的东西。目前就是被禁用的启动项。
     internal static class Backup
@@ -292,10 +292,7 @@ namespace PcCleaner
                 }
                 catch { }
                 if (restored || StartupManager.Missing(it)) continue;
-                var r = new StatusRow();
-                r.Kind = "启动项"; r.Name = it.Name; r.Origin = it.Kind == "启动文件夹" ? it.OrigPath : it.Hive + "\\" + it.SubKey;
-                r.KeptAt = it.Kind == "启动文件夹" ? it.FilePath : @"HKCU\" + StartupManager.BackupKey + "\\" + it.Hive + "\\" + it.SubKey;
-                rows.Add(r);
+                rows.Add(new StatusRow());
             }
             return rows;
         }

@@ -58,11 +58,10 @@ namespace PcCleaner
 
     internal sealed partial class MainForm
     {
-        /// <summary>The summary of the latest one-click run in settings.ini: when, and what it freed.</summary>
+        /// <summary>The summary of the latest one-click run in settings.ini: when it ran.</summary>
         void PersistUsage(string garbage, long garbageBytes, int memPct, int startupCount, long startupBytes, string kinds, int freedMb, List<string> kept)
         {
             Config.SetValue("last_clean", DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
-            Config.SetValue("last_freed_mb", freedMb.ToString());
         }
     }
 }

@@ -5,16 +5,14 @@ from http://127.0.0.1:8085/data.json), for running symeria on Linux; not used on
   python3 stubs/lhm_server.py [port]        (default 8085, listens on 127.0.0.1 only)
 
 Each request builds LHM's tree from this machine: root -> machine -> hardware -> sensor group ->
-sensor, every node {id, Text, Min, Value, Max, ImageURL, Children}, sensors also SensorId and Type,
-values in LHM's units ("12.5 %", "2700.0 MHz", "45.0 °C", "3.2 GB"). Min/Max are what this server
-has seen since it started. Sources: /proc/stat (load), /proc/cpuinfo (clocks), /proc/meminfo,
+sensor, every node {Text, Value, Children} (all that LhmBridge reads), values in LHM's units
+("12.5 %", "2700.0 MHz", "45.0 °C", "3.2 GB"). Sources: /proc/stat (load), /proc/cpuinfo (clocks), /proc/meminfo,
 /sys/class/hwmon and /sys/class/thermal (temperatures), /proc/mounts + statvfs (space in use).
 """
 import glob, json, os, socket, sys, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 LOCK = threading.Lock()
-SEEN = {}              # SensorId -> (min, max)
 LAST = {}              # cpu line of /proc/stat -> (busy, total) at the previous request
 
 
@@ -26,16 +24,12 @@ def read(path):
         return None
 
 
-def sensor(sid, text, value, unit, kind):
-    with LOCK:
-        lo, hi = SEEN.get(sid, (value, value))
-        SEEN[sid] = lo, hi = min(lo, value), max(hi, value)
-    fmt = lambda v: "%.1f %s" % (v, unit)
-    return {"Text": text, "Min": fmt(lo), "Value": fmt(value), "Max": fmt(hi), "SensorId": sid, "Type": kind, "Children": []}
+def sensor(text, value, unit):
+    return {"Text": text, "Value": "%.1f %s" % (value, unit), "Children": []}
 
 
-def node(text, children, **extra):
-    return dict({"Text": text, "Min": "", "Value": "", "Max": "", "Children": children}, **extra)
+def node(text, children):
+    return {"Text": text, "Value": "", "Children": children}
 
 
 def groups(by_group):
@@ -68,25 +62,23 @@ def cpu_loads():
     return {k: 100.0 * (now[k][0] - prev[k][0]) / max(1, now[k][1] - prev[k][1]) for k in now if k in prev}
 
 
-def hwmon_temps(h, hw_id):
+def hwmon_temps(h):
     out = []
     for inp in sorted(glob.glob(h + "/temp*_input"), key=lambda p: int(os.path.basename(p)[4:-6])):
         n = int(os.path.basename(inp)[4:-6])
         v = read(inp)
         if v and v.lstrip("-").isdigit():
-            out.append(sensor("%s/temperature/%d" % (hw_id, n - 1), read("%s/temp%d_label" % (h, n)) or "Temperature #%d" % n, int(v) / 1000.0, "°C", "Temperature"))
+            out.append(sensor(read("%s/temp%d_label" % (h, n)) or "Temperature #%d" % n, int(v) / 1000.0, "°C"))
     return out
 
 
 def cpu_hardware(hwmons):
-    procs, info = [], {}
+    procs, name = [], None
     for block in (read("/proc/cpuinfo") or "").split("\n\n"):
         f = dict((a.strip(), b.strip()) for a, b in (l.split(":", 1) for l in block.splitlines() if ":" in l))
         if "processor" in f:
             procs.append(f)
-            info.setdefault("name", f.get("model name") or f.get("Model") or "CPU")
-            info.setdefault("vendor", f.get("vendor_id", ""))
-    hw_id = "/intelcpu/0" if info.get("vendor") == "GenuineIntel" else "/amdcpu/0" if info.get("vendor") == "AuthenticAMD" else "/cpu/0"
+            name = name or f.get("model name") or f.get("Model") or "CPU"
     cores = []                                   # (physical id, core id) in first-seen order
     for p in procs:
         key = (p.get("physical id", "0"), p.get("core id", p["processor"]))
@@ -94,21 +86,21 @@ def cpu_hardware(hwmons):
             cores.append(key)
     loads, load, clocks = cpu_loads(), [], []
     if "cpu" in loads:
-        load.append(sensor(hw_id + "/load/0", "CPU Total", loads["cpu"], "%", "Load"))
+        load.append(sensor("CPU Total", loads["cpu"], "%"))
     for p in procs:
         key = (p.get("physical id", "0"), p.get("core id", p["processor"]))
         k = cores.index(key) + 1
         threads = [q["processor"] for q in procs if (q.get("physical id", "0"), q.get("core id", q["processor"])) == key]
-        name = "CPU Core #%d" % k + (" Thread #%d" % (threads.index(p["processor"]) + 1) if len(threads) > 1 else "")
+        text = "CPU Core #%d" % k + (" Thread #%d" % (threads.index(p["processor"]) + 1) if len(threads) > 1 else "")
         if "cpu" + p["processor"] in loads:
-            load.append(sensor("%s/load/%d" % (hw_id, int(p["processor"]) + 1), name, loads["cpu" + p["processor"]], "%", "Load"))
+            load.append(sensor(text, loads["cpu" + p["processor"]], "%"))
         if "cpu MHz" in p and threads[0] == p["processor"]:
-            clocks.append(sensor("%s/clock/%d" % (hw_id, k), "CPU Core #%d" % k, float(p["cpu MHz"]), "MHz", "Clock"))
+            clocks.append(sensor("CPU Core #%d" % k, float(p["cpu MHz"]), "MHz"))
     temps = []
     for h in hwmons:
         if read(h + "/name") in ("coretemp", "k10temp", "zenpower"):
-            temps += hwmon_temps(h, hw_id)
-    return node(info.get("name", "CPU"), groups({"Load": load, "Clocks": clocks, "Temperatures": temps}), HardwareId=hw_id)
+            temps += hwmon_temps(h)
+    return node(name or "CPU", groups({"Load": load, "Clocks": clocks, "Temperatures": temps}))
 
 
 def memory_hardware():
@@ -118,9 +110,9 @@ def memory_hardware():
         m[k] = int(v.split()[0]) * 1024 if v.split() else 0
     total, avail = m.get("MemTotal", 0), m.get("MemAvailable", m.get("MemFree", 0))
     gb = 1024.0 ** 3
-    data = [sensor("/ram/data/0", "Memory Used", (total - avail) / gb, "GB", "Data"), sensor("/ram/data/1", "Memory Available", avail / gb, "GB", "Data")]
-    load = [sensor("/ram/load/0", "Memory", 100.0 * (total - avail) / max(1, total), "%", "Load")]
-    return node("Generic Memory", groups({"Data": data, "Load": load}), HardwareId="/ram")
+    data = [sensor("Memory Used", (total - avail) / gb, "GB"), sensor("Memory Available", avail / gb, "GB")]
+    load = [sensor("Memory", 100.0 * (total - avail) / max(1, total), "%")]
+    return node("Generic Memory", groups({"Data": data, "Load": load}))
 
 
 def disk_of(dev):
@@ -146,18 +138,17 @@ def storage_hardware():
                 t, u = used.get(d, (0, 0))
                 used[d] = (t + st.f_blocks * st.f_frsize, u + (st.f_blocks - st.f_bfree) * st.f_frsize)
     out = []
-    for i, name in enumerate(n for n in sorted(os.listdir("/sys/block")) if os.path.isdir("/sys/block/%s/device" % n) and not n.startswith("sr")):
-        hw_id = "/%s/%d" % ("nvme" if name.startswith("nvme") else "hdd", i)
+    for name in (n for n in sorted(os.listdir("/sys/block")) if os.path.isdir("/sys/block/%s/device" % n) and not n.startswith("sr")):
         dev = "/sys/block/%s/device" % name
         model = read(dev + "/model") or "%s (%s)" % (name, os.path.basename(os.path.realpath(dev + "/driver")))
         temps = []
         for h in sorted(glob.glob(dev + "/hwmon*") + glob.glob(dev + "/hwmon/hwmon*")):
             if os.path.exists(h + "/temp1_input"):
-                temps += hwmon_temps(h, hw_id)
+                temps += hwmon_temps(h)
         load = []
         if name in used:
-            load.append(sensor(hw_id + "/load/0", "Used Space", 100.0 * used[name][1] / used[name][0], "%", "Load"))
-        out.append(node(model, groups({"Temperatures": temps, "Load": load}), HardwareId=hw_id))
+            load.append(sensor("Used Space", 100.0 * used[name][1] / used[name][0], "%"))
+        out.append(node(model, groups({"Temperatures": temps, "Load": load})))
     return out
 
 
@@ -169,33 +160,23 @@ def other_hardware(hwmons):
         names.add(chip)
         if chip in ("coretemp", "k10temp", "zenpower", "drivetemp", "nvme"):
             continue
-        hw_id = "/%s/%s" % (chip, os.path.basename(h)[5:])
-        temps = hwmon_temps(h, hw_id)
+        temps = hwmon_temps(h)
         if temps:
-            out.append(node(chip, groups({"Temperatures": temps}), HardwareId=hw_id))
+            out.append(node(chip, groups({"Temperatures": temps})))
     zones = []
     for z in sorted(glob.glob("/sys/class/thermal/thermal_zone*"), key=lambda p: int(p.rsplit("zone", 1)[1])):
         t, kind = read(z + "/temp"), read(z + "/type") or os.path.basename(z)
         if t and t.lstrip("-").isdigit() and kind not in names:
-            zones.append(sensor("/thermal/temperature/%s" % z.rsplit("zone", 1)[1], kind, int(t) / 1000.0, "°C", "Temperature"))
+            zones.append(sensor(kind, int(t) / 1000.0, "°C"))
     if zones:
-        out.append(node("Thermal Zones", groups({"Temperatures": zones}), HardwareId="/thermal"))
+        out.append(node("Thermal Zones", groups({"Temperatures": zones})))
     return out
 
 
 def tree():
     hwmons = sorted(glob.glob("/sys/class/hwmon/hwmon*"), key=lambda p: int(p.rsplit("hwmon", 1)[1]))
     hardware = [cpu_hardware(hwmons), memory_hardware()] + storage_hardware() + other_hardware(hwmons)
-    root = node("Sensor", [node(socket.gethostname(), hardware)], Min="Min", Value="Value", Max="Max")
-    ids = iter(range(1 << 30))
-
-    def number(n):                               # ids in document order, as LHM numbers its nodes
-        n["id"] = next(ids)
-        n["ImageURL"] = ""
-        for c in n["Children"]:
-            number(c)
-    number(root)
-    return root
+    return node("Sensor", [node(socket.gethostname(), hardware)])
 
 
 class Handler(BaseHTTPRequestHandler):

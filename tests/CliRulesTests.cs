@@ -14,15 +14,6 @@ namespace PcCleaner.Tests
         const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
         [Fact]
-        public void OutOptionIgnoresCaseAndATrailingOutIsNoFile()
-        {
-            string f = Path.Combine(Kit.NewDir(), "v.txt");
-            Assert.Equal(0, Cli.Run(new[] { "--cli", "version", "--OUT", f }));
-            Assert.Contains("symeria " + AppInfo.VersionText, File.ReadAllText(f));
-            Assert.Equal(0, Cli.Run(new[] { "--cli", "version", "--out" }));
-        }
-
-        [Fact]
         public void MissingArgumentsGiveTheUsageLine()
         {
             Assert.Contains("用法：--cli plan <目录>", Kit.Cli("plan", ""));

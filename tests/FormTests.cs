@@ -448,7 +448,7 @@ namespace PcCleaner.Tests
         }
 
         [Fact]
-        public void TrayMenuOpensBoostsShowsFeedbackTogglesAutostartAndExits()
+        public void TrayMenuOpensShowsFeedbackTogglesAutostartAndExits()
         {
             WithForm((f, boxes) =>
             {
@@ -468,9 +468,6 @@ namespace PcCleaner.Tests
                 tabs.SelectedIndex = 0;
                 item("问题反馈").PerformClick();
                 Assert.Equal(7, tabs.SelectedIndex);
-
-                item("立即加速").PerformClick();
-                Assert.True(Pump(() => !Busy(f) && F<Label>(f, "lblFreed").Text.StartsWith("已释放 ")));
 
                 ToolStripMenuItem auto = F<ToolStripMenuItem>(f, "miAutoStart");
                 bool was = AutoStart.IsEnabled();

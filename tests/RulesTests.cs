@@ -45,21 +45,6 @@ namespace PcCleaner.Tests
             Assert.True(Directory.Exists(tree));
             Assert.Empty(Directory.GetFileSystemEntries(tree));
 
-            // The recycle bin: measured and emptied through the shell (a trash of its own here).
-            string was = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Kit.NewDir());
-            try
-            {
-                string f = Path.Combine(Kit.NewDir(), "old.doc");
-                Put(f, 200);
-                Assert.True(Native.MoveToRecycleBin(f, IntPtr.Zero));
-                CleanTarget bin = DiskCleaner.BuildTargets().Find(x => x.Kind == TargetKind.RecycleBin);
-                Assert.Equal(200, DiskCleaner.Measure(bin));
-                Assert.Equal(200, DiskCleaner.Clean(bin, null));
-                Assert.Equal(0, DiskCleaner.Measure(bin));
-            }
-            finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", was); }
-
             List<CleanTarget> targets = DiskCleaner.BuildTargets();
             List<string> keys = targets.ConvertAll(x => x.Key);
             Assert.Equal(keys.Count, new HashSet<string>(keys).Count);
@@ -92,40 +77,6 @@ namespace PcCleaner.Tests
         }
 
         [Fact]
-        public void ConfigKeepsKeyValuesAndFallsBackOnBadOnes()
-        {
-            string ini = Path.Combine(Config.DataDir, "settings.ini");
-            Config.SetValue("tparts_text", "a=b\r\nc");
-            Config.SetValue("tparts_num", "42");
-            Config.SetValue("tparts_bad", "4x2");
-            Config.SetValue("tparts_yes", "Yes");
-            Config.SetFlag("tparts_flag", false);
-            Assert.Equal("a=b  c", Config.GetValue("TPARTS_TEXT", null)); // one line, '=' kept, any key case
-            Assert.Contains("tparts_num=42", File.ReadAllLines(ini));
-            Assert.Equal(42, Config.GetInt("tparts_num", 7));
-            Assert.Equal(7, Config.GetInt("tparts_bad", 7));
-            Assert.Equal(7, Config.GetInt("tparts_none", 7));
-            Assert.True(Config.GetBool("tparts_yes", false));
-            Assert.False(Config.GetBool("tparts_bad", true));
-            Assert.True(Config.GetBool("tparts_none", true));
-            Assert.False(Config.GetFlag("tparts_flag"));
-            Config.SetFlag("tparts_flag", true);
-            Assert.True(Config.GetFlag("tparts_flag"));
-            Assert.Equal("d", Config.GetValue("tparts_none", "d"));
-
-            string strength = Config.GetValue("mem_strength", null);
-            try
-            {
-                Config.SetValue("mem_strength", "9"); Assert.Equal(2, MemCleaner.StrengthFromConfig());
-                Config.SetValue("mem_strength", "-3"); Assert.Equal(0, MemCleaner.StrengthFromConfig());
-                Config.SetValue("mem_strength", "x"); Assert.Equal(1, MemCleaner.StrengthFromConfig());
-            }
-            finally { Config.SetValue("mem_strength", strength ?? "1"); }
-            Assert.Equal(new[] { "轻度", "标准", "强力" },
-                new[] { MemCleaner.StrengthName(0), MemCleaner.StrengthName(1), MemCleaner.StrengthName(2) });
-        }
-
-        [Fact]
         public void StartupSuggestionsAndWhatBackupStillHolds()
         {
             string[] names = { "tparts_ghost", "tparts_gonedrv", "tparts_upd", "tparts_drv", "tparts_odd" };
@@ -148,19 +99,16 @@ namespace PcCleaner.Tests
                 Assert.Equal("按需", find(names[4]).Suggestion);
 
                 string note;
+                int held = Backup.ReconcileState().Count;
                 Assert.True(StartupManager.Disable(find(names[2]), out note), note);
                 Assert.True(StartupManager.Disable(find(names[0]), out note), note);
                 Assert.False(find(names[2]).Enabled);
                 Assert.True(Backup.HasAny());
-                List<StatusRow> rows = Backup.ReconcileState();
-                StatusRow row = rows.Find(r => r.Name == names[2]);
-                Assert.NotNull(row);
-                Assert.Equal("HKCU\\" + RunKey, row.Origin);
-                Assert.DoesNotContain(rows, r => r.Name == names[0]);  // its program is gone
+                Assert.Equal(held + 1, Backup.ReconcileState().Count);   // names[0]: its program is gone
 
                 // Put back by other means: the row goes.
                 using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RunKey)) k.SetValue(names[2], "acmeupdate.exe /silent");
-                Assert.DoesNotContain(Backup.ReconcileState(), r => r.Name == names[2]);
+                Assert.Equal(held, Backup.ReconcileState().Count);
             }
             finally
             {

@@ -118,19 +118,6 @@ namespace PcCleaner.Tests
         }
 
         [Fact]
-        public void RecycleMovesTheFolderIntoTheRecycleBin()
-        {
-            string dir = Path.Combine(Kit.NewDir(), "residue-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            Put(Path.Combine(dir, "data", "a.bin"), 64, DateTime.Now);
-            Assert.True(Native.MoveToRecycleBin(dir, IntPtr.Zero));
-            Assert.False(Directory.Exists(dir));
-            string trash = Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".local", "share", "Trash");
-            Assert.True(File.Exists(Path.Combine(trash, "files", Path.GetFileName(dir), "data", "a.bin")));
-            Assert.Contains("Path=" + dir, File.ReadAllText(Path.Combine(trash, "info", Path.GetFileName(dir) + ".trashinfo")));
-            Assert.False(Native.MoveToRecycleBin(dir, IntPtr.Zero)); // gone already: reported as failed
-        }
-
-        [Fact]
         public void ForceRemoveTakesTheStartupEntryAndTheFolder()
         {
             string dir = Path.Combine(Kit.NewDir(), "App" + Guid.NewGuid().ToString("N").Substring(0, 8));

@@ -3,7 +3,7 @@
  * The recycle bin is the desktop's trash ($XDG_DATA_HOME/Trash, else ~/.local/share/Trash, in the
  * freedesktop.org layout: files/ holds the items, info/<name>.trashinfo where each came from).
  * Entry points are those of src/Native.cs: SHQueryRecycleBin, SHEmptyRecycleBin and
- * SHFileOperation (FO_DELETE; with FOF_ALLOWUNDO the item goes to the trash, else it is deleted).
+ * SHFileOperation (FO_DELETE with FOF_ALLOWUNDO, as the program always asks: the item goes to the trash).
  * Strings arrive as UTF-16 (CharSet.Unicode). Results are Windows codes: 0 = S_OK / success.
  * Build: gcc -shared -fPIC -O2 -o libshell32.dll.so shell32.c */
 #define _GNU_SOURCE
@@ -24,7 +24,6 @@
 #define E_FAIL ((int)0x80004005)
 #define E_INVALIDARG ((int)0x80070057)
 #define FO_DELETE 3
-#define FOF_ALLOWUNDO 0x40
 
 typedef struct { int32_t cbSize; int64_t i64Size; int64_t i64NumItems; } SHQUERYRBINFO;
 
@@ -196,12 +195,7 @@ int SHFileOperation(SHFILEOPSTRUCTW *op)
     int result = 0;
     for (const uint16_t *s = op->pFrom; *s; ) {
         s = utf8_of(s, path, sizeof path);
-        int r;
-        if (op->fFlags & FOF_ALLOWUNDO) r = to_trash(path);
-        else {
-            struct stat st;
-            r = lstat(path, &st) != 0 ? 2 : nftw(path, remove_one, 16, FTW_DEPTH | FTW_PHYS) == 0 ? 0 : 5;
-        }
+        int r = to_trash(path);
         if (r != 0 && result == 0) result = r;
     }
     return result;
