@@ -397,6 +397,20 @@ namespace PcCleaner
             catch { }
         }
 
+        /// <summary>The three cards of the 体检 page: junk, memory, startup items that can be disabled.</summary>
+        void SetHealthCards(long garbage, MemoryInfo mem, int canDisable, int startupTotal)
+        {
+            if (InvokeRequired)
+            {
+                try { BeginInvoke((Action<long, MemoryInfo, int, int>)SetHealthCards, garbage, mem, canDisable, startupTotal); } catch { }
+                return;
+            }
+            if (lblGarbageVal != null) lblGarbageVal.Text = Util.Fmt(garbage);
+            if (lblMemVal != null && mem != null)
+                lblMemVal.Text = mem.LoadPercent + "%（可用 " + mem.AvailGB.ToString("0.0") + " GB）";
+            if (lblStartupVal != null) lblStartupVal.Text = canDisable + " / " + startupTotal + " 项可禁用";
+        }
+
         void AppendCheckReport(string text)
         {
             if (InvokeRequired)
@@ -445,19 +459,8 @@ namespace PcCleaner
                 MemoryInfo memNow = MemCleaner.Snapshot();
                 int memPct = memNow.LoadPercent;
                 int trash = 0; long trashBytes = 0;
-                StartupManager.TrashCount(out trash, out trashBytes);
-                int startupTotal = StartupManager.Load().Count;
-                // The three cards take the figures just measured, in HealthForTest's forms, on the UI thread.
-                try
-                {
-                    BeginInvoke((Action)delegate
-                    {
-                        lblGarbageVal.Text = Util.Fmt(total);
-                        lblMemVal.Text = memPct + "%（可用 " + memNow.AvailGB.ToString("0.0") + " GB）";
-                        lblStartupVal.Text = trash + " / " + startupTotal + " 项可禁用";
-                    });
-                }
-                catch { }
+                int startupTotal = StartupManager.TrashCount(out trash, out trashBytes);
+                SetHealthCards(total, memNow, trash, startupTotal);
                 // mem is taken before cleaning and then compared with the reading after the memory
                 // boost to get the memory gain.
                 long mem = TryGetMemoryStatus();

@@ -138,10 +138,7 @@ namespace PcCleaner
                 }
             }
             catch { }
-            if (lblGarbageVal != null) lblGarbageVal.Text = Util.Fmt(before);
-            if (lblMemVal != null && memBefore != null)
-                lblMemVal.Text = memBefore.LoadPercent + "%（可用 " + memBefore.AvailGB.ToString("0.0") + " GB）";
-            if (lblStartupVal != null) lblStartupVal.Text = disabledNow + " / " + startupTotal + " 项可禁用";
+            SetHealthCards(before, memBefore, disabledNow, startupTotal);
             SetCheckStatus("体检完成：可释放 " + Util.Fmt(before),
                 "下面是可以清的东西；点「一键体检并清理」就会清掉它们并做一次内存加速");
             if (txtCheckReport != null)

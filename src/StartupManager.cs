@@ -237,25 +237,27 @@ namespace PcCleaner
 
         /// <summary>
         /// Enabled items suggested as 「可禁用」, and the memory (working sets) their programs use right now —
-        /// what stopping them at the next boot gives back.
+        /// what stopping them at the next boot gives back. Returns how many startup items there are in all.
         /// </summary>
-        internal static void TrashCount(out int count, out long bytes)
+        internal static int TrashCount(out int count, out long bytes)
         {
             count = 0; bytes = 0;
             var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (StartupItem it in Load())
+            List<StartupItem> all = Load();
+            foreach (StartupItem it in all)
             {
                 if (!it.Enabled || it.Suggestion != "可禁用") continue;
                 count++;
                 try { names.Add(Path.GetFileNameWithoutExtension(ExePath(it.Command))); } catch { }
             }
-            if (names.Count == 0) return;
+            if (names.Count == 0) return all.Count;
             foreach (Process p in Process.GetProcesses())
             {
                 try { if (names.Contains(p.ProcessName)) bytes += p.WorkingSet64; }
                 catch { }
                 finally { p.Dispose(); }
             }
+            return all.Count;
         }
     }
 
