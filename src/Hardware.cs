@@ -382,11 +382,11 @@ namespace PcCleaner
         {
             // 优先用存储栈的真实介质类型（MSFT_PhysicalDisk.MediaType：3=HDD，4=SSD）
             try {
-                // Returns on the first disk with a known media type, even when that is not the
-                // drive identified by model. The model-based guess runs only if no disk gives 3 or
-                // 4.
+                // Only the disk whose FriendlyName is this drive's model counts. The model-based
+                // guess runs only if that disk gives neither 3 nor 4.
                 using (var s = new ManagementObjectSearcher("root\\Microsoft\\Windows\\Storage", "SELECT MediaType,BusType,FriendlyName FROM MSFT_PhysicalDisk")) {
                     foreach (ManagementObject o in s.Get()) {
+                        if (!string.Equals(Str(o, "FriendlyName"), model, StringComparison.OrdinalIgnoreCase)) continue;
                         int m = -1; try { m = int.Parse(Str(o, "MediaType")); } catch { }
                         if (m == 4) return "固态";
                         if (m == 3) return "机械";
@@ -421,8 +421,9 @@ namespace PcCleaner
                 case 24: return "DDR3";
                 case 26: return "DDR4";
                 case 34: return "DDR5";
-                case 27: return "LPDDR4";
-                case 28: return "LPDDR4X";
+                case 27: return "LPDDR";
+                case 28: return "LPDDR2";
+                case 30: return "LPDDR4";
                 case 35: return "LPDDR5";
                 case 29: return "LPDDR3";
             }

@@ -37,15 +37,15 @@ namespace PcCleaner
                 SetStatus("已取消启用传感器");
                 return false;
             }
-            // Consent is saved before the install runs. A failed install does not undo it, and
-            // this method still returns true.
+            // Consent is saved before the install runs. A failed or cancelled install takes it
+            // back and returns false, so the next call asks and installs again.
             Config.SetFlag("sensors_consent", true);
             Log("已授权启用传感器（LibreHardwareMonitor，MPL-2.0）");
             // 组件是插件：没装就安装
             string dll = Path.Combine(OptionalPack.Dir, "LibreHardwareMonitorLib.dll");
             // The component is installed only when its DLL is missing, so later consents skip the
             // download.
-            if (!File.Exists(dll)) { InstallPackWithProgress(); }
+            if (!File.Exists(dll) && !InstallPackWithProgress()) { Config.SetFlag("sensors_consent", false); return false; }
             return true;
         }
         // ---------- 硬件参数页：本地读取，不上传 ----------

@@ -515,7 +515,7 @@ namespace PcCleaner
             // rewording this string changes what is run.
             if (verdict.StartsWith("可调整", StringComparison.Ordinal))
                 return "把系统还原点配额限制为 5%（不会一次性删光，给系统留出保护空间）";
-            if (path.Contains("$windows.~") || path.EndsWith("$getcurrent") || path.EndsWith("$winreagent"))
+            if (path.Contains("$windows.~") || path.EndsWith("windows.old") || path.EndsWith("$getcurrent") || path.EndsWith("$winreagent"))
                 return "删除这个系统升级残留目录";
             // ExecuteDetailClean empties a directory only when the action text starts with "清空",
             // so this wording decides between emptying and moving to the Recycle Bin.

@@ -260,10 +260,10 @@ namespace PcCleaner
             {
                 try
                 {
-                    HttpWebResponse er = wex.Response as HttpWebResponse;
                     // Error statuses surface as WebException; only the code is reported, not the
                     // body.
-                    if (er != null) { message = "HTTP " + (int)er.StatusCode; return false; }
+                    using (HttpWebResponse er = wex.Response as HttpWebResponse)
+                        if (er != null) { message = "HTTP " + (int)er.StatusCode; return false; }
                 }
                 catch { }
                 message = "网络不通：" + wex.Message;

@@ -157,7 +157,7 @@ namespace PcCleaner {
                 case "CPU Package": return "CPU 封装";
                 case "CPU Core": return "CPU 核心";
                 case "CPU Cores": return "CPU 各核心";
-                case "CPU Total": return "CPU 总功耗";
+                case "CPU Total": return "CPU 总负载";
                 case "Core (Tctl/Tdie)": return "核心 (Tctl/Tdie)";
                 case "Core (Tctl)": return "核心 (Tctl)";
                 case "Core (Tdie)": return "核心 (Tdie)";
@@ -174,7 +174,7 @@ namespace PcCleaner {
             if (s.StartsWith("CPU Core #")) return "CPU 核心 " + s.Substring("CPU Core #".Length);
             if (s.StartsWith("Fan #")) return "风扇 " + s.Substring("Fan #".Length);
             if (s.StartsWith("Temperature #")) return "温度 " + s.Substring("Temperature #".Length);
-            if (s.StartsWith("GPU Fan")) return "GPU 风扇";
+            if (s.StartsWith("GPU Fan")) return "GPU 风扇" + s.Substring("GPU Fan".Length);
             return s;
         }
 

@@ -119,8 +119,11 @@ namespace PcCleaner
             Rectangle bar = new Rectangle(padX, barYStart, width, barH);
 
             // bar outer
-            Paint2.FillRound(g, new SolidBrush(Color.FromArgb(238, 240, 243)), bar, 5);
+            using (SolidBrush back = new SolidBrush(Color.FromArgb(238, 240, 243)))
+                Paint2.FillRound(g, back, bar, 5);
 
+            using (GraphicsPath gp = Paint2.Round(bar, 5))
+                g.SetClip(gp);
             int cursor = bar.X;
             int usable = bar.Width;
             for (int i = 0; i < _data.Count; i++)
@@ -139,11 +142,10 @@ namespace PcCleaner
                 if (cursor >= bar.Right) 
                     break;
             }
-            using (GraphicsPath gp = Paint2.Round(bar, 5))
-                g.SetClip(gp);
             g.ResetClip();
             using (Pen p = new Pen(Color.FromArgb(228, 231, 236)))
-                g.DrawPath(p, Paint2.Round(new Rectangle(bar.X, bar.Y, bar.Width - 1, bar.Height - 1), 5));
+            using (GraphicsPath outline = Paint2.Round(new Rectangle(bar.X, bar.Y, bar.Width - 1, bar.Height - 1), 5))
+                g.DrawPath(p, outline);
 
             // 分类行 每行 RowH 高
             long maxB = 1;

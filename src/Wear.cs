@@ -170,13 +170,23 @@ namespace PcCleaner
             BatteryWear b = new BatteryWear();
             try
             {
-                using (ManagementObjectSearcher ss = new ManagementObjectSearcher(@"root\wmi", "SELECT DesignedCapacity,CycleCount FROM BatteryStaticData"))
+                using (ManagementObjectSearcher ss = new ManagementObjectSearcher(@"root\wmi", "SELECT DesignedCapacity FROM BatteryStaticData"))
                 foreach (ManagementObject o in ss.Get())
                 {
                     // When several batteries report, the last one read overwrites the earlier
                     // values.
                     b.Present = true;
                     b.DesignCapacity = L(o, "DesignedCapacity");
+                }
+            }
+            catch { }
+            // 循环次数不在 BatteryStaticData 里，而在单独的 BatteryCycleCount 类。
+            try
+            {
+                using (ManagementObjectSearcher ss = new ManagementObjectSearcher(@"root\wmi", "SELECT CycleCount FROM BatteryCycleCount"))
+                foreach (ManagementObject o in ss.Get())
+                {
+                    b.Present = true;
                     b.CycleCount = (int)L(o, "CycleCount");
                 }
             }

@@ -420,6 +420,9 @@ namespace PcCleaner.Tests
                 Application.DoEvents();
                 Assert.StartsWith("传感器功能未启用", hint.Text);
                 Assert.Empty(lv.Items);
+                // Consent whose component install fails (no package here) is taken back.
+                Assert.False((bool)Call(f, "ShowSensorConsent", true));
+                Assert.False(Config.GetFlag("sensors_consent"));
 
                 Config.SetFlag("sensors_consent", true);
                 tabs.SelectedIndex = 0;
@@ -427,6 +430,7 @@ namespace PcCleaner.Tests
                 Assert.True(Pump(() => !F<bool>(f, "sensorBusy") && lv.Items.Count > 0));
                 Assert.StartsWith("共 " + lv.Items.Count + " 个传感器", hint.Text);
                 Assert.Contains(lv.Items.Cast<ListViewItem>(), i => i.SubItems[2].Text.Length > 0);
+                Assert.Contains(lv.Items.Cast<ListViewItem>(), i => i.SubItems[1].Text == "CPU 总负载" && i.SubItems[3].Text == "负载");
             });
             Config.SetFlag("sensors_consent", false);
         }

@@ -71,6 +71,7 @@ namespace PcCleaner.Tests
             Assert.StartsWith("关闭休眠", rootAct("hiberfil.sys"));
             Assert.Contains("还原点配额", rootAct("System Volume Information"));
             Assert.Equal("删除这个系统升级残留目录", rootAct("$WINDOWS.~BT"));
+            Assert.Equal("删除这个系统升级残留目录", rootAct("Windows.old"));   // force-deleted, not recycled
             Assert.StartsWith("清空", act("C:\\Windows\\SoftwareDistribution", "可清理"));
             Assert.StartsWith("清空", act("C:\\Windows\\Logs", "可清理"));
             Assert.Equal("把整个目录移入回收站（可还原）", rootAct("Intel"));

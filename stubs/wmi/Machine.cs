@@ -33,6 +33,7 @@ namespace System.Management
                 case @"root\cimv2:win32_pnpsigneddriver": return Drivers();
                 case @"root\cimv2:win32_battery": return Batteries("win32");
                 case @"root\wmi:batterystaticdata": return Batteries("static");
+                case @"root\wmi:batterycyclecount": return Batteries("cycle");
                 case @"root\wmi:batteryfullchargedcapacity": return Batteries("full");
                 case @"root\wmi:msacpi_thermalzonetemperature": return Thermal();
                 case @"root\wmi:wmimonitorid": return Monitors();
@@ -387,13 +388,16 @@ namespace System.Management
                     rows.Add(r);
                     continue;
                 }
+                if (what == "cycle")
+                {
+                    string cycles = Read(b + "/cycle_count");
+                    if (cycles != null) rows.Add(New("CycleCount", uint.Parse(cycles)));
+                    continue;
+                }
                 // mWh, as Windows reports them; from energy (µWh) or charge (µAh) × design voltage (µV).
                 long mwh = MilliWattHours(b, what == "static" ? "_full_design" : "_full");
                 if (mwh <= 0) continue;
-                Row x = what == "static" ? New("DesignedCapacity", (uint)mwh) : New("FullChargedCapacity", (uint)mwh);
-                string cycles = Read(b + "/cycle_count");
-                if (what == "static" && cycles != null) x["CycleCount"] = uint.Parse(cycles);
-                rows.Add(x);
+                rows.Add(what == "static" ? New("DesignedCapacity", (uint)mwh) : New("FullChargedCapacity", (uint)mwh));
             }
             return rows;
         }
