@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for LibreHardwareMonitor's remote web server (what src/PcCleaner_Lhm.cs LhmBridge reads
+"""Stand-in for LibreHardwareMonitor's remote web server (what src/LhmBridge.cs reads
 from http://127.0.0.1:8085/data.json), for running symeria on Linux; not used on Windows.
 
   python3 stubs/lhm_server.py [port]        (default 8085, listens on 127.0.0.1 only)
