@@ -84,9 +84,7 @@ namespace PcCleaner
 
         internal void MemoryForTest()
         {
-            // The tab indices are fixed positions; reordering the tabs changes which page each
-            // test opens.
-            try { tabs.SelectedIndex = 4; } catch { }
+            try { tabs.SelectedIndex = TAB_MEM; } catch { }
             System.Windows.Forms.Application.DoEvents();
             try { FillMemoryRank(MemCleaner.TopProcesses(30)); } catch { }
             System.Windows.Forms.Application.DoEvents();
@@ -94,20 +92,20 @@ namespace PcCleaner
 
         internal void FeedbackForTest()
         {
-            try { tabs.SelectedIndex = 7; } catch { }
+            try { tabs.SelectedIndex = TAB_FEEDBACK; } catch { }
             System.Windows.Forms.Application.DoEvents();
         }
 
         internal void CleanPageForTest()
         {
             // 清理页渲染自检：只切页，让 UI 线程把列表画一遍。
-            try { tabs.SelectedIndex = 1; } catch { }
+            try { tabs.SelectedIndex = TAB_CLEAN; } catch { }
             System.Windows.Forms.Application.DoEvents();
         }
 
         internal void StartupForTest()
         {
-            try { tabs.SelectedIndex = 3; } catch { }
+            try { tabs.SelectedIndex = TAB_STARTUP; } catch { }
             System.Windows.Forms.Application.DoEvents();
             try { FillStartupList(StartupManager.Load()); } catch { }
             System.Windows.Forms.Application.DoEvents();
@@ -116,7 +114,7 @@ namespace PcCleaner
         internal void HealthForTest()
         {
             // 体检页的回归校验：切到体检页 → 统计默认安全项、内存与启动项 → 写回卡片与报告框（只读，不删除任何东西）。
-            try { tabs.SelectedIndex = 0; } catch { }
+            try { tabs.SelectedIndex = TAB_CHECK; } catch { }
             System.Windows.Forms.Application.DoEvents();
             List<CleanTarget> work = new List<CleanTarget>();
             // The health check counts only default, non-advanced items, and nothing is deleted.
@@ -161,7 +159,7 @@ namespace PcCleaner
 
         internal void SpaceForTest()
         {
-            try { tabs.SelectedIndex = 2; } catch { }
+            try { tabs.SelectedIndex = TAB_SPACE; } catch { }
             System.Windows.Forms.Application.DoEvents();
             SpaceReport rep = SpaceAnalyzer.Run(null, null);
             spaceReport = rep;
@@ -296,7 +294,7 @@ namespace PcCleaner
                 }
                 finally { suppressCheck = false; }
                 UpdateSummary();
-                tabs.SelectedIndex = 1;
+                tabs.SelectedIndex = TAB_CLEAN;
                 Log("已获得管理员授权，继续上次的清理 ...");
                 DoClean();
             }

@@ -13,12 +13,6 @@ namespace PcCleaner
     // ---------------------------------------------------------------------
     internal sealed partial class MainForm
     {
-        /// <summary>
-        /// This must match the position of the feedback page in tabs, because ShowFeedbackTab
-        /// selects it by index.
-        /// </summary>
-        const int TabFeedback = 7;
-
         void BuildFeedbackPage(TabPage page)
         {
             var wrap = new TableLayoutPanel();
@@ -155,7 +149,7 @@ namespace PcCleaner
         {
             // Any failure while restoring from the tray or switching tabs is swallowed, so the
             // call never throws.
-            try { ShowFromTray(); tabs.SelectedIndex = TabFeedback; } catch { }
+            try { ShowFromTray(); tabs.SelectedIndex = TAB_FEEDBACK; } catch { }
         }
 
         void SetFbStatus(string s)

@@ -99,9 +99,8 @@ namespace PcCleaner
                 if (ShowSensorConsent(true))
                 {
                     LoadHardware();
-                    // tabs index 6 is taken to be the sensor page. The exception is swallowed so a
-                    // different tab count does not break the button.
-                    try { tabs.SelectedIndex = 6; LoadSensors(); } catch { }
+                    // The exception is swallowed so a different tab count does not break the button.
+                    try { tabs.SelectedIndex = TAB_SENSOR; LoadSensors(); } catch { }
                 }
             };
             // Buttons are laid out right to left in this array order, so b3 ends up rightmost and
@@ -394,7 +393,7 @@ namespace PcCleaner
         private void ReadCoreTemp()
         {
             if (!ShowSensorConsent(true)) { return; }
-            try { tabs.SelectedIndex = 6; } catch { }
+            try { tabs.SelectedIndex = TAB_SENSOR; } catch { }
             LoadSensors();
         }
 

@@ -431,7 +431,7 @@ namespace PcCleaner
         {
             // SelectedIndex throws if that tab does not exist. DoEvents then lets the tab switch
             // and create its controls before they are filled.
-            try { tabs.SelectedIndex = 5; } catch { }
+            try { tabs.SelectedIndex = TAB_HW; } catch { }
             Application.DoEvents();
             try
             {
@@ -468,9 +468,8 @@ namespace PcCleaner
 
         internal void SensorForTest()
         {
-            // This matches HardwareForTest: index 6 must be the sensor tab, and a missing tab is
-            // ignored.
-            try { tabs.SelectedIndex = 6; } catch { }
+            // This matches HardwareForTest: a missing tab is ignored.
+            try { tabs.SelectedIndex = TAB_SENSOR; } catch { }
             Application.DoEvents();
             try
             {
