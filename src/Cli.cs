@@ -56,17 +56,17 @@ namespace PcCleaner
                     break;
                 case "mem":
                     {
-                        int str = MemCleaner.StrengthFromConfig();
+                        int strength = MemCleaner.StrengthFromConfig();
                         // The loop stops one short of the end so args[i + 1] is always in range; a
                         // trailing "--strength" with no value is ignored.
                         for (int i = 2; i < args.Length - 1; i++)
-                            if (args[i] == "--strength") int.TryParse(args[i + 1], out str);
+                            if (args[i] == "--strength") int.TryParse(args[i + 1], out strength);
                         // Clamps strength to 0..2, so "--strength 5" runs as 2 and "--strength -1"
-                        // as 0; an unparsable value leaves str at 0 because TryParse writes 0 on
+                        // as 0; an unparsable value leaves strength at 0 because TryParse writes 0 on
                         // failure.
-                        if (str < 0) str = 0; if (str > 2) str = 2;
-                        sb.AppendLine("=== 内存清理（" + MemCleaner.StrengthName(str) + "）===");
-                        MemoryCleanReport rep = MemCleaner.Clean(delegate(string s) { sb.AppendLine("  " + s); }, str);
+                        if (strength < 0) strength = 0; if (strength > 2) strength = 2;
+                        sb.AppendLine("=== 内存清理（" + MemCleaner.StrengthName(strength) + "）===");
+                        MemoryCleanReport rep = MemCleaner.Clean(delegate(string s) { sb.AppendLine("  " + s); }, strength);
                         sb.AppendLine("释放：" + Util.Fmt(rep.FreedBytes) + "，可用 " + rep.Before.AvailGB.ToString("0.00") + " GB → " + rep.After.AvailGB.ToString("0.00") + " GB，占用 " + rep.Before.LoadPercent + "% → " + rep.After.LoadPercent + "%");
                         break;
                     }

@@ -46,7 +46,7 @@ namespace PcCleaner
             if (track.Width <= 2 || track.Height <= 2) return;
 
             using (SolidBrush trackBrush = new SolidBrush(Color.FromArgb(228, 231, 236)))
-                Paint2.FillRound(g, trackBrush, track, track.Height / 2);
+                PaintKit.FillRound(g, trackBrush, track, track.Height / 2);
 
             // Fill spans the inner width minus the 1px border, e.g. Width 202 at 50% gives
             // round(200 * 0.5) = 100px.
@@ -68,7 +68,7 @@ namespace PcCleaner
                 if (_percent >= 100)           { c1 = Brand.Green; c2 = Color.FromArgb(96, 205, 145); }
                 else                           { c1 = Brand.Purple; c2 = Brand.Cyan; }
             }
-            Paint2.FillGradient(g, fill, c1, c2, (Height - 2) / 2, 0);
+            PaintKit.FillGradient(g, fill, c1, c2, (Height - 2) / 2, 0);
         }
     }
 }

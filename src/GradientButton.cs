@@ -51,21 +51,21 @@ namespace PcCleaner
             {
                 // Solid buttons darken on hover while gradient buttons lighten, because the solid
                 // back is a light tone.
-                c1 = hover ? Paint2.Shift(SolidBack, -0.06f) : SolidBack;
+                c1 = hover ? PaintKit.Shift(SolidBack, -0.06f) : SolidBack;
                 c2 = c1;
                 fore = SolidFore;
             }
             else
             {
                 c1 = Brand.Purple; c2 = Brand.Cyan;
-                if (hover) { c1 = Paint2.Shift(c1, 0.12f); c2 = Paint2.Shift(c2, 0.12f); }
+                if (hover) { c1 = PaintKit.Shift(c1, 0.12f); c2 = PaintKit.Shift(c2, 0.12f); }
                 fore = Color.White;
             }
             // Pressing darkens by the same 0.12 step that hover lightened, so a pressed hovered
             // gradient returns to roughly the base colour.
-            if (down && Enabled) { c1 = Paint2.Shift(c1, -0.12f); c2 = Paint2.Shift(c2, -0.12f); }
+            if (down && Enabled) { c1 = PaintKit.Shift(c1, -0.12f); c2 = PaintKit.Shift(c2, -0.12f); }
 
-            Paint2.FillGradient(g, full, c1, c2, Radius, 12f);
+            PaintKit.FillGradient(g, full, c1, c2, Radius, 12f);
             // NoPrefix keeps "&" in the text literal rather than turning it into a mnemonic
             // underline.
             TextRenderer.DrawText(g, Text, Font, full, fore,
@@ -91,11 +91,11 @@ namespace PcCleaner
         {
             Graphics g = e.Graphics;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            Rectangle circle = new Rectangle(0, 0, Width - 1, Height - 1);
-            if (circle.Width < 4 || circle.Height < 4) return;
+            Rectangle pill = new Rectangle(0, 0, Width - 1, Height - 1);
+            if (pill.Width < 4 || pill.Height < 4) return;
             // Radius is half the height, so the ends are fully round like a capsule.
-            Paint2.FillGradient(g, circle, Brand.Purple, Brand.Cyan, Height / 2, 0);
-            TextRenderer.DrawText(g, Text, Font, circle, Color.White,
+            PaintKit.FillGradient(g, pill, Brand.Purple, Brand.Cyan, Height / 2, 0);
+            TextRenderer.DrawText(g, Text, Font, pill, Color.White,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
         }
     }

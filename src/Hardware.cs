@@ -101,8 +101,8 @@ namespace PcCleaner
                     total += cap; n++;
                     string sp = Str(o, "Speed"); if (sp.Length == 0) sp = Str(o, "ConfiguredClockSpeed");
                     string maker = Str(o, "Manufacturer"); string part = Str(o, "PartNumber").Trim();
-                    int smb = 0, dk = 0; int.TryParse(Str(o, "SMBIOSMemoryType"), out smb); int.TryParse(Str(o, "MemoryType"), out dk);
-                    string gen = DdrGeneration(smb, dk, sp);
+                    int smb = 0, memType = 0; int.TryParse(Str(o, "SMBIOSMemoryType"), out smb); int.TryParse(Str(o, "MemoryType"), out memType);
+                    string gen = DdrGeneration(smb, memType, sp);
                     if (gen.Length > 0) {
                         // The frequency-inferred suffix is stripped here, so an inferred and a
                         // reported generation of the same type merge into one entry in the
@@ -331,10 +331,10 @@ namespace PcCleaner
         {
             // 连接传感器后端（已授权时立刻读，不弹窗）；读到的机械硬盘温度会顺手补进寿命行里
             List<DiskWear> disks = Wear.Disks();
-            bool connected;
-            // Disk wear and temperature are filled from the sensor backend. connected tells the
+            bool granted;
+            // Disk wear and temperature are filled from the sensor backend. granted tells the
             // two hint texts below apart.
-            Wear.FillFromSensors(disks, out connected);
+            Wear.FillFromSensors(disks, out granted);
             for (int i = 0; i < disks.Count; i++) {
                 DiskWear d = disks[i];
                 // The index suffix appears only when there is more than one disk.
@@ -352,7 +352,7 @@ namespace PcCleaner
                 if (d.ReadErrors >= 0 || d.WriteErrors >= 0)
                     Add(list, "损耗", "硬盘" + tag + "累计错误", "读 " + (d.ReadErrors < 0 ? "—" : d.ReadErrors.ToString()) + " / 写 " + (d.WriteErrors < 0 ? "—" : d.WriteErrors.ToString()), (string)null);
                 if (!d.HasReliability)
-                    Add(list, "损耗", "硬盘" + tag + "寿命明细", "", connected ? "这块硬盘不提供寿命计数器（可通过「传感器」页查看它的温度/健康）" : "需要授权传感器：去「传感器」页点「启用 / 说明」授权后点「重新检测」");
+                    Add(list, "损耗", "硬盘" + tag + "寿命明细", "", granted ? "这块硬盘不提供寿命计数器（可通过「传感器」页查看它的温度/健康）" : "需要授权传感器：去「传感器」页点「启用 / 说明」授权后点「重新检测」");
             }
             BatteryWear bw = Wear.Battery();
             if (bw.Present) {
@@ -374,7 +374,7 @@ namespace PcCleaner
                 int s = Wear.Score(disks, bw, out grade);
                 Add(list, "损耗", "综合损耗", s + " 分（" + grade + "）", "按 SSD 磨损 / 通电时长 / 电池健康与循环推算；100 = 接近全新");
             } else {
-                Add(list, "损耗", "综合损耗", "", connected ? "这块硬盘不提供寿命计数器，无法算损耗分" : "需要授权传感器：去「传感器」页点「启用 / 说明」，授权后点「重新检测」");
+                Add(list, "损耗", "综合损耗", "", granted ? "这块硬盘不提供寿命计数器，无法算损耗分" : "需要授权传感器：去「传感器」页点「启用 / 说明」，授权后点「重新检测」");
             }
         }
 

@@ -123,7 +123,7 @@ namespace PcCleaner
             int cleanNo = work.Count;
             MemoryInfo memBefore = null;
             try { memBefore = MemCleaner.Snapshot(); } catch { }
-            int disabledNow = 0;
+            int canDisable = 0;
             int startupTotal = 0;
             try
             {
@@ -132,11 +132,11 @@ namespace PcCleaner
                     startupTotal++;
                     // Only items that are enabled and suggested as "可禁用" count toward the number
                     // that can be disabled.
-                    if (it.Enabled && it.Suggestion == "可禁用") disabledNow++;
+                    if (it.Enabled && it.Suggestion == "可禁用") canDisable++;
                 }
             }
             catch { }
-            SetHealthCards(before, memBefore, disabledNow, startupTotal);
+            SetHealthCards(before, memBefore, canDisable, startupTotal);
             SetCheckStatus("体检完成：可释放 " + Util.Fmt(before),
                 "下面是可以清的东西；点「一键体检并清理」就会清掉它们并做一次内存加速");
             if (txtCheckReport != null)
@@ -149,7 +149,7 @@ namespace PcCleaner
                 {
                     sb.AppendLine("· 内存：" + memBefore.LoadPercent + "% 已用，可用 " + memBefore.AvailGB.ToString("0.0") + " GB");
                 }
-                sb.AppendLine("· 开机启动项：共 " + startupTotal + " 项，其中 " + disabledNow + " 项建议可禁用（去「启动项」页处理）");
+                sb.AppendLine("· 开机启动项：共 " + startupTotal + " 项，其中 " + canDisable + " 项建议可禁用（去「启动项」页处理）");
                 sb.AppendLine();
                 sb.AppendLine("（本次只体检，没有删除任何东西）");
                 txtCheckReport.Text = sb.ToString();
@@ -280,15 +280,15 @@ namespace PcCleaner
                 try
                 {
                     list.BeginUpdate();
-                    foreach (ListViewItem itx in list.Items)
+                    foreach (ListViewItem it in list.Items)
                     {
-                        CleanTarget tt = itx.Tag as CleanTarget;
-                        if (tt == null) continue;
+                        CleanTarget t = it.Tag as CleanTarget;
+                        if (t == null) continue;
                         // Every listed target is set explicitly, so entries missing from the
                         // pending list end up unchecked rather than keeping an older state.
-                        bool hit = Array.IndexOf(arr, tt.Key) >= 0;
-                        itx.Checked = hit;
-                        tt.Checked = hit;
+                        bool hit = Array.IndexOf(arr, t.Key) >= 0;
+                        it.Checked = hit;
+                        t.Checked = hit;
                     }
                     list.EndUpdate();
                 }

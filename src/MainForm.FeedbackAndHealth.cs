@@ -452,18 +452,18 @@ namespace PcCleaner
                 garbageMb = (int)(total / 1048576);
                 MemoryInfo memNow = MemCleaner.Snapshot();
                 int memPct = memNow.LoadPercent;
-                int trash = 0; long trashBytes = 0;
-                int startupTotal = StartupManager.TrashCount(out trash, out trashBytes);
-                SetHealthCards(total, memNow, trash, startupTotal);
+                int canDisable = 0; long canDisableBytes = 0;
+                int startupTotal = StartupManager.CountDisableable(out canDisable, out canDisableBytes);
+                SetHealthCards(total, memNow, canDisable, startupTotal);
                 // mem is taken before cleaning and then compared with the reading after the memory
                 // boost to get the memory gain.
-                long mem = TryGetMemoryStatus();
+                long mem = AvailableMemoryBytes();
                 int memFreeMb = (int)(mem / 1048576);
                 var sb = new StringBuilder();
                 sb.AppendLine("体检结果：");
                 sb.AppendLine(String.Format("C 盘垃圾：约 {0} MB（{1}）", garbageMb, garbage));
                 sb.AppendLine(String.Format("内存：已用 {0}% · 可用 {1} MB", memPct, memFreeMb));
-                sb.AppendLine(String.Format("开机启动：{0} 项可暂停（{1:F1} MB 可回收）", trash, trashBytes / 1048576.0));
+                sb.AppendLine(String.Format("开机启动：{0} 项可暂停（{1:F1} MB 可回收）", canDisable, canDisableBytes / 1048576.0));
                 // A scan-only run stops here, after the report, and deletes nothing.
                 if (!clean)
                 {
@@ -484,7 +484,7 @@ namespace PcCleaner
                 }
                 SetStatus("内存加速中 ...");
                 MemCleaner.Clean((string s) => LogRaw("  " + s), MemCleaner.StrengthFromConfig());
-                long after = TryGetMemoryStatus();
+                long after = AvailableMemoryBytes();
                 int afterPct = MemCleaner.Snapshot().LoadPercent;
                 // Only a positive change in memory is added to the bytes freed from files. For
                 // example, 500 MB of files plus a 200 MB memory gain reports 700 MB, while a
@@ -516,9 +516,9 @@ namespace PcCleaner
                 SetStatus("体检清理完成，释放约 " + recoveredMb + " MB · " + statusLine);
                 try
                 {
-                    // The usage record is written only when HasRecent(2) returns true. Any failure
+                    // The usage record is written only when HasRoomForRecord(2) returns true. Any failure
                     // in logging is swallowed so the cleanup result still stands.
-                    if (UsageLog.HasRecent(2))
+                    if (UsageLog.HasRoomForRecord(2))
                     {
                         // Garbage and Kinds both receive the progress text, and Kept is always
                         // empty here.
@@ -528,13 +528,13 @@ namespace PcCleaner
                             Garbage = garbage,
                             GarbageBytes = total,
                             MemPct = memPct,
-                            StartupCount = trash,
-                            StartupBytes = trashBytes,
+                            StartupCount = canDisable,
+                            StartupBytes = canDisableBytes,
                             Kinds = garbage,
                             FreedMb = recoveredMb,
                             Kept = new List<string>()
                         });
-                        PersistUsage(garbage, total, memPct, trash, trashBytes, garbage, recoveredMb, new List<string>());
+                        PersistUsage(garbage, total, memPct, canDisable, canDisableBytes, garbage, recoveredMb, new List<string>());
                         Log("本次清理已计入历史记录（约释放 " + recoveredMb + " MB）· " + statusLine);
                     }
                 }

@@ -86,15 +86,15 @@ namespace PcCleaner
             lblHwStatus.Text = "本机硬件参数（全部本地读取，不上传）；换硬件后点「重新检测」";
             bar.Controls.Add(lblHwStatus);
 
-            GradientButton b1 = MakeSolidButton("重新检测", 9, FontStyle.Regular);
-            b1.Size = new Size(92, 34);
-            GradientButton b2 = MakeSolidButton("复制信息", 9, FontStyle.Regular);
-            b2.Size = new Size(92, 34);
-            GradientButton b3 = MakeSolidButton("生成报告", 9, FontStyle.Regular);
-            b3.Size = new Size(92, 34);
-            GradientButton bS = MakeSolidButton("授权传感器", 9, FontStyle.Regular);
-            bS.Size = new Size(104, 34);
-            bS.Click += delegate
+            GradientButton btnRedetect = MakeSolidButton("重新检测", 9, FontStyle.Regular);
+            btnRedetect.Size = new Size(92, 34);
+            GradientButton btnCopy = MakeSolidButton("复制信息", 9, FontStyle.Regular);
+            btnCopy.Size = new Size(92, 34);
+            GradientButton btnReport = MakeSolidButton("生成报告", 9, FontStyle.Regular);
+            btnReport.Size = new Size(92, 34);
+            GradientButton btnSensor = MakeSolidButton("授权传感器", 9, FontStyle.Regular);
+            btnSensor.Size = new Size(104, 34);
+            btnSensor.Click += delegate
             {
                 if (ShowSensorConsent(true))
                 {
@@ -103,9 +103,9 @@ namespace PcCleaner
                     try { tabs.SelectedIndex = TAB_SENSOR; LoadSensors(); } catch { }
                 }
             };
-            // Buttons are laid out right to left in this array order, so b3 ends up rightmost and
-            // bS leftmost.
-            GradientButton[] btns = { b3, b2, b1, bS };
+            // Buttons are laid out right to left in this array order, so btnReport ends up rightmost and
+            // btnSensor leftmost.
+            GradientButton[] btns = { btnReport, btnCopy, btnRedetect, btnSensor };
             int by = 30;
             // bar.Width is not final yet, so these positions are provisional. The Resize handler
             // below sets the real layout using the same rules.
@@ -130,17 +130,17 @@ namespace PcCleaner
                 lblHwStatus.Width = Math.Max(260, bar.Width - 320);
             };
 
-            b1.Click += delegate { LoadHardware(); };
-            b2.Click += delegate { CopyHardware(); };
-            b3.Click += delegate { SaveHardwareReport(); };
+            btnRedetect.Click += delegate { LoadHardware(); };
+            btnCopy.Click += delegate { CopyHardware(); };
+            btnReport.Click += delegate { SaveHardwareReport(); };
 
             // lblHwStatus was already added above. Adding the same control to the same parent
             // again leaves it in that collection.
             bar.Controls.Add(lblHwStatus);
-            bar.Controls.Add(b1);
-            bar.Controls.Add(b2);
-            bar.Controls.Add(b3);
-            bar.Controls.Add(bS);
+            bar.Controls.Add(btnRedetect);
+            bar.Controls.Add(btnCopy);
+            bar.Controls.Add(btnReport);
+            bar.Controls.Add(btnSensor);
             root.Controls.Add(bar, 0, 0);
 
             // 2) 本机健康评估（概览卡）：评分 + 待办 + 建议
@@ -151,7 +151,7 @@ namespace PcCleaner
             pnlHealth.Paint += delegate(object s, PaintEventArgs e)
             {
                 using (Pen pen = new Pen(Brand.Line))
-                using (GraphicsPath p = Paint2.Round(new Rectangle(0, 0, pnlHealth.Width - 1, pnlHealth.Height - 1), 12))
+                using (GraphicsPath p = PaintKit.Round(new Rectangle(0, 0, pnlHealth.Width - 1, pnlHealth.Height - 1), 12))
                     e.Graphics.DrawPath(pen, p);
             };
 

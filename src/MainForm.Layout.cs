@@ -21,8 +21,8 @@ namespace PcCleaner
                 try
                 {
                     Rectangle tile = new Rectangle(18, 12, 52, 52);
-                    using (var bg = new SolidBrush(Brand.Panel)) { Paint2.FillRound(e.Graphics, bg, tile, 14); }
-                    using (var lp = new Pen(Brand.Line)) using(var tp = Paint2.Round(tile, 14)) e.Graphics.DrawPath(lp, tp);
+                    using (var bg = new SolidBrush(Brand.Panel)) { PaintKit.FillRound(e.Graphics, bg, tile, 14); }
+                    using (var lp = new Pen(Brand.Line)) using(var tp = PaintKit.Round(tile, 14)) e.Graphics.DrawPath(lp, tp);
                     // If the logo cannot be loaded, only the tile is drawn. Any failure while
                     // painting the logo is swallowed so that the accent strip below is still
                     // painted.
@@ -265,13 +265,13 @@ namespace PcCleaner
             btnAll.Location = new Point(rx, by); rx -= 6;
             rx -= btnNone.Width;
             btnNone.Location = new Point(rx, by);
-            GradientButton[] rightA = new GradientButton[] { btnClean, btnScan, btnAll, btnNone };
+            GradientButton[] rightBtns = new GradientButton[] { btnClean, btnScan, btnAll, btnNone };
             p.Resize += delegate
             {
                 int x = p.Width - 22;
                 // Index 2 is btnAll, so the narrower 6 px gap before btnNone reproduces the
                 // initial layout. The array order must stay Clean, Scan, All, None.
-                for (int i = 0; i < rightA.Length; i++) { GradientButton b = rightA[i]; x -= b.Width; b.Location = new Point(x, by); x -= (i == 2) ? 6 : 10; }
+                for (int i = 0; i < rightBtns.Length; i++) { GradientButton b = rightBtns[i]; x -= b.Width; b.Location = new Point(x, by); x -= (i == 2) ? 6 : 10; }
             };
 
             btnScan.Click += delegate { DoScan(); };

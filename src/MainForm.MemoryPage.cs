@@ -231,7 +231,7 @@ namespace PcCleaner
         }
 
         /// <summary>当前可用物理内存（字节）；读不到时为 0。</summary>
-        private long TryGetMemoryStatus()
+        private long AvailableMemoryBytes()
         {
             try { return (long)(MemCleaner.Snapshot().AvailGB * 1024 * 1024 * 1024); }
             catch { return 0; }

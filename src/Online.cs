@@ -221,11 +221,11 @@ namespace PcCleaner
             if (full.Length > 4000) full = full.Substring(0, 4000);
 
             // Issue is the fallback, so any kind not listed maps to "bug".
-            string page = "app", quick = kind == FeedbackKind.Suggest ? "feature" : kind == FeedbackKind.Consult ? "question" : "bug";
+            string page = "app", kindText = kind == FeedbackKind.Suggest ? "feature" : kind == FeedbackKind.Consult ? "question" : "bug";
             string form = "title=" + Enc(title.Trim()) +
                 "&body=" + Enc(full) +
                 "&contact=" + Enc(contact == null ? "" : contact.Trim()) +
-                "&product=" + Enc(ProductSlug) + "&page=" + Enc(page) + "&kind=" + Enc(quick) + "&website=";
+                "&product=" + Enc(ProductSlug) + "&page=" + Enc(page) + "&kind=" + Enc(kindText) + "&website=";
             try
             {
                 HttpWebRequest r = (HttpWebRequest)WebRequest.Create(BaseUrl + "/faq/feedback");

@@ -24,8 +24,8 @@ namespace PcCleaner
 
             if (args.Length >= 1)
             {
-                string mode0 = args[0].ToLowerInvariant();
-                if (mode0 == "--install")
+                string mode = args[0].ToLowerInvariant();
+                if (mode == "--install")
                 {
                     // A second argument that starts with "-" is taken as a flag, not an install
                     // root.
@@ -33,10 +33,10 @@ namespace PcCleaner
                     Environment.ExitCode = SelfInstall.InstallFromCommandLine();
                     return;
                 }
-                if (mode0 == "--resume-clean") Runtime.ResumeClean = true;   // 升级重启后续做上次确认过的清理
+                if (mode == "--resume-clean") Runtime.ResumeClean = true;   // 升级重启后续做上次确认过的清理
                 // Mode is matched in lower case here, but "--shot" below is matched
                 // case-sensitively.
-                if (mode0 == "--uninstall") { SelfInstall.UninstallSilent(); return; }
+                if (mode == "--uninstall") { SelfInstall.UninstallSilent(); return; }
             }
             // --shot runs before the single-instance check, so a screenshot can be taken while the
             // app is open.
@@ -243,7 +243,7 @@ namespace PcCleaner
                 else
                 {
                     using (SolidBrush sb = new SolidBrush(Brand.Purple))
-                        Paint2.FillRound(g, sb, new Rectangle(1, 1, size - 2, size - 2), Math.Max(2, size / 6));
+                        PaintKit.FillRound(g, sb, new Rectangle(1, 1, size - 2, size - 2), Math.Max(2, size / 6));
                 }
             }
 

@@ -285,8 +285,8 @@ namespace PcCleaner
             {
                 // Each item is removed on its own. A failure is only logged, and the remaining
                 // items and the folder are still processed.
-                bool onj = RemoveAuto(a);
-                if (log != null) log((onj ? "  已移除" : "  移除失败") + a.Kind + "：" + a.Display);
+                bool removed = RemoveAuto(a);
+                if (log != null) log((removed ? "  已移除" : "  移除失败") + a.Kind + "：" + a.Display);
             }
             // (3) 安装目录 → 回收站
             if (Native.MoveToRecycleBin(p.Dir, IntPtr.Zero))

@@ -406,8 +406,8 @@ internal static class SpaceAnalyzer
             // Only SoftwareDistribution, Logs and Temp are marked as cleanable; every other listed
             // subfolder is 「系统必需」, the verdict CleanActionText refuses to clean.
             bool must = !(kids[i] == "SoftwareDistribution" || kids[i] == "Logs" || kids[i] == "Temp");
-            string stab = must ? "系统必需" : "可清理";
-            wlist.Add(new SpaceItem(kids[i], p, sz, stab, ""));
+            string verdict = must ? "系统必需" : "可清理";
+            wlist.Add(new SpaceItem(kids[i], p, sz, verdict, ""));
             rep.WindowsDetail.Add(new SpaceCategory(kids[i], sz, must ? C1 : C4, must ? "必需" : "可清理"));
             if (progress != null) progress(45 + (int)(10.0 * (i + 1) / kids.Length));
         }
@@ -581,25 +581,25 @@ private static bool IsMainTop(string name)
     /// </summary>
     private static SpaceItem MakeRootItem(string name, string path, long bytes)
     {
-        string stab;
+        string verdict;
         string note = "";
         string lo = name.ToLowerInvariant();
-        if (lo == "pagefile.sys") { stab = "系统必需"; note = "虚拟内存文件，不能直接删；可在「系统属性 → 高级 → 性能选项」里调整大小或移到其他盘"; }
-        else if (lo == "swapfile.sys") { stab = "系统必需"; note = "UWP 应用用的交换文件，不能删"; }
-        else if (lo == "hiberfil.sys") { stab = "可释放"; note = "休眠文件：关闭休眠即可释放（命令 powercfg -h off），想恢复用 powercfg -h on"; }
-        else if (lo == "dumpstack.log.tmp") { stab = "可清理"; note = "系统崩溃记录临时文件"; }
-        else if (lo == "$recycle.bin") { stab = "可清理"; note = "回收站：清空即释放；但清空后不可恢复，请先确认没有要还原的文件"; }
-        else if (lo == "system volume information") { stab = "可调整"; note = "系统还原点：不能直接删。可在「系统属性 → 系统保护」里删除旧还原点或调小配额"; }
-        else if (lo.StartsWith("$windows.~")) { stab = "可清理"; note = "系统升级留下的备份。确认不打算回退旧版本即可删（本工具「系统升级残留」会清）"; }
-        else if (lo == "$getcurrent" || lo == "$winreagent") { stab = "可清理"; note = "系统升级临时目录（本工具「系统升级残留」会清）"; }
-        else if (lo == "recovery" || lo == "boot") { stab = "系统必需"; note = "启动与恢复相关，不能删"; }
-        else if (lo == "documents and settings") { stab = "系统必需"; note = "兼容性链接，删了会出问题"; }
-        else if (lo == "perflogs") { stab = "可清理"; note = "性能日志目录，通常为空"; }
-        else if (lo == "temp") { stab = "可清理"; note = "临时目录"; }
-        else if (lo.StartsWith("$360")) { stab = "需人工判断"; note = "360 相关目录，确认不再使用 360 后可清理"; }
-        else if (lo == "intel") { stab = "需人工判断"; note = "Intel 驱动/组件残留，删前请确认"; }
-        else { stab = "需人工判断"; note = "无法自动判定是否必需，请自行确认"; }
-        return new SpaceItem(name, path, bytes, stab, note);
+        if (lo == "pagefile.sys") { verdict = "系统必需"; note = "虚拟内存文件，不能直接删；可在「系统属性 → 高级 → 性能选项」里调整大小或移到其他盘"; }
+        else if (lo == "swapfile.sys") { verdict = "系统必需"; note = "UWP 应用用的交换文件，不能删"; }
+        else if (lo == "hiberfil.sys") { verdict = "可释放"; note = "休眠文件：关闭休眠即可释放（命令 powercfg -h off），想恢复用 powercfg -h on"; }
+        else if (lo == "dumpstack.log.tmp") { verdict = "可清理"; note = "系统崩溃记录临时文件"; }
+        else if (lo == "$recycle.bin") { verdict = "可清理"; note = "回收站：清空即释放；但清空后不可恢复，请先确认没有要还原的文件"; }
+        else if (lo == "system volume information") { verdict = "可调整"; note = "系统还原点：不能直接删。可在「系统属性 → 系统保护」里删除旧还原点或调小配额"; }
+        else if (lo.StartsWith("$windows.~")) { verdict = "可清理"; note = "系统升级留下的备份。确认不打算回退旧版本即可删（本工具「系统升级残留」会清）"; }
+        else if (lo == "$getcurrent" || lo == "$winreagent") { verdict = "可清理"; note = "系统升级临时目录（本工具「系统升级残留」会清）"; }
+        else if (lo == "recovery" || lo == "boot") { verdict = "系统必需"; note = "启动与恢复相关，不能删"; }
+        else if (lo == "documents and settings") { verdict = "系统必需"; note = "兼容性链接，删了会出问题"; }
+        else if (lo == "perflogs") { verdict = "可清理"; note = "性能日志目录，通常为空"; }
+        else if (lo == "temp") { verdict = "可清理"; note = "临时目录"; }
+        else if (lo.StartsWith("$360")) { verdict = "需人工判断"; note = "360 相关目录，确认不再使用 360 后可清理"; }
+        else if (lo == "intel") { verdict = "需人工判断"; note = "Intel 驱动/组件残留，删前请确认"; }
+        else { verdict = "需人工判断"; note = "无法自动判定是否必需，请自行确认"; }
+        return new SpaceItem(name, path, bytes, verdict, note);
     }
 
     /// <summary>展开「构成」区段的下级项。

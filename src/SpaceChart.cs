@@ -120,9 +120,9 @@ namespace PcCleaner
 
             // bar outer
             using (SolidBrush back = new SolidBrush(Color.FromArgb(238, 240, 243)))
-                Paint2.FillRound(g, back, bar, 5);
+                PaintKit.FillRound(g, back, bar, 5);
 
-            using (GraphicsPath gp = Paint2.Round(bar, 5))
+            using (GraphicsPath gp = PaintKit.Round(bar, 5))
                 g.SetClip(gp);
             int cursor = bar.X;
             int usable = bar.Width;
@@ -144,7 +144,7 @@ namespace PcCleaner
             }
             g.ResetClip();
             using (Pen p = new Pen(Color.FromArgb(228, 231, 236)))
-            using (GraphicsPath outline = Paint2.Round(new Rectangle(bar.X, bar.Y, bar.Width - 1, bar.Height - 1), 5))
+            using (GraphicsPath outline = PaintKit.Round(new Rectangle(bar.X, bar.Y, bar.Width - 1, bar.Height - 1), 5))
                 g.DrawPath(p, outline);
 
             // 分类行 每行 RowH 高
@@ -159,13 +159,13 @@ namespace PcCleaner
                 int nameX = padX + 22;
                 int nameW = 190;
 
-                int mFrame = nameX + nameW + 8;
-                int wFrame = 92;
+                int trackLeft = nameX + nameW + 8;
+                int sizeColW = 92;
 
                 // The track ends before the size column (92 px), the percent column (60 px) and a
                 // 12 px gap. It is never narrower than 60 px.
-                int slW = right - wFrame - 60 - 12;
-                if (slW - mFrame < 60) slW = mFrame + 60;
+                int trackRight = right - sizeColW - 60 - 12;
+                if (trackRight - trackLeft < 60) trackRight = trackLeft + 60;
 
                 for (int i = 0; i < _data.Count; i++)
                 {
@@ -182,25 +182,25 @@ namespace PcCleaner
                     }
 
                     using (SolidBrush dot = new SolidBrush(c.Color))
-                        Paint2.FillRound(g, dot, new Rectangle(padX, y + 4, 14, 14), 4);
+                        PaintKit.FillRound(g, dot, new Rectangle(padX, y + 4, 14, 14), 4);
 
                     TextRenderer.DrawText(g, c.Name, fLbl,
                         new Rectangle(nameX, y, nameW, 19),
                         Brand.InText,
                         TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
 
-                    Rectangle slide = new Rectangle(mFrame, y + 6, slW - mFrame, 11);
+                    Rectangle track = new Rectangle(trackLeft, y + 6, trackRight - trackLeft, 11);
                     using (SolidBrush bg = new SolidBrush(Color.FromArgb(238, 240, 243)))
-                        Paint2.FillRound(g, bg, slide, 5);
-                    int bw = (int)Math.Round(slide.Width * ((double)c.Bytes / maxB));
+                        PaintKit.FillRound(g, bg, track, 5);
+                    int bw = (int)Math.Round(track.Width * ((double)c.Bytes / maxB));
                     if (bw > 0)
                     {
-                        Rectangle fill = new Rectangle(slide.X, slide.Y, bw, slide.Height);
-                        Paint2.FillGradient(g, fill, c.Color, Paint2.Shift(c.Color, 0.35f), 5, 0f);
+                        Rectangle fill = new Rectangle(track.X, track.Y, bw, track.Height);
+                        PaintKit.FillGradient(g, fill, c.Color, PaintKit.Shift(c.Color, 0.35f), 5, 0f);
                     }
 
                     TextRenderer.DrawText(g, Util.Fmt(c.Bytes), fVal,
-                        new Rectangle(slW + 12, y, wFrame, 21), Brand.InText,
+                        new Rectangle(trackRight + 12, y, sizeColW, 21), Brand.InText,
                         TextFormatFlags.NoPrefix | TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
 
                     // The share is of used space, not of the category total. For example, 5 GB out

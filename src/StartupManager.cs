@@ -239,7 +239,7 @@ namespace PcCleaner
         /// Enabled items suggested as 「可禁用」, and the memory (working sets) their programs use right now —
         /// what stopping them at the next boot gives back. Returns how many startup items there are in all.
         /// </summary>
-        internal static int TrashCount(out int count, out long bytes)
+        internal static int CountDisableable(out int count, out long bytes)
         {
             count = 0; bytes = 0;
             var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -240,10 +240,10 @@ namespace PcCleaner
             {
                 // With this callback style lParam carries the mouse message. Only button-up and
                 // double-click are turned into events.
-                int L = m.LParam.ToInt32();
-                if (L == WM_LBUTTONUP) Raise(Click);
-                else if (L == WM_LBUTTONDBLCLK) Raise(DoubleClick);
-                else if (L == WM_RBUTTONUP) Raise(RightClick);
+                int mouseMsg = m.LParam.ToInt32();
+                if (mouseMsg == WM_LBUTTONUP) Raise(Click);
+                else if (mouseMsg == WM_LBUTTONDBLCLK) Raise(DoubleClick);
+                else if (mouseMsg == WM_RBUTTONUP) Raise(RightClick);
                 return;
             }
             // Explorer 重启（开机、任务管理器重启资源管理器）后会广播 TaskbarCreated，

@@ -29,7 +29,7 @@ namespace PcCleaner
         /// An empty or new data folder always has room, so the first run is recorded; runs repeated right
         /// away (retries) are not counted over and over.
         /// </summary>
-        internal static bool HasRecent(int n)
+        internal static bool HasRoomForRecord(int n)
         {
             if (!File.Exists(HistoryPath)) return true;
             int recent = 0;
