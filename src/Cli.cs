@@ -376,11 +376,7 @@ namespace PcCleaner
             sb.AppendLine("=== 清理日志 ===");
             foreach (CleanTarget t in selected)
             {
-                // Copies the loop variable before the delegate is created so the callback never
-                // sees a later target.
-                CleanTarget captured = t;
-                long freed = DiskCleaner.Clean(captured, delegate(string s) { sb.AppendLine(s); });
-                total += freed;
+                total += DiskCleaner.Clean(t, delegate(string s) { sb.AppendLine(s); });
             }
             sb.AppendLine();
             sb.AppendLine("合计释放：" + Util.Fmt(total));

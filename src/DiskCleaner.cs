@@ -29,8 +29,7 @@ namespace PcCleaner
         {
             // This only checks for a folder on disk and never touches WMI, so it stays fast enough
             // to call while the UI is being built.
-            string dir = FindLhm();
-            if (dir != null)
+            if (FindLhm() != null)
                 return "已安装：点右侧「读取核心温度」即可（需 LibreHardwareMonitor 正在运行）";
             return "未启用（可选组件：装 LibreHardwareMonitor 后点「读取核心温度」）";
         }
@@ -41,8 +40,7 @@ namespace PcCleaner
             // provider is actually running.
             var r = Read();
             if (r.Count > 0) return "已启用（LibreHardwareMonitor）";
-            string dir = FindLhm();
-            if (dir != null)
+            if (FindLhm() != null)
                 return "已安装但没运行：请以管理员启动 " +
                        "LibreHardwareMonitor 并保持后台运行";
             return "未启用（可选组件：装 LibreHardwareMonitor 后自动读取）";
@@ -58,7 +56,7 @@ namespace PcCleaner
             var list = new List<CoreTempReading>();
             try
             {
-                // 性能补丁：不 SELECT * 拉所有传感器，只取需要的字段
+                // 不 SELECT * 拉所有传感器，只取需要的字段
                 using (var s = new ManagementObjectSearcher(Ns,
                     "SELECT Name,Value,SensorType,Identifier,Parent FROM Sensor"))
                 {
@@ -102,8 +100,7 @@ namespace PcCleaner
                     {
                         // This synthetic row holds the maximum across all CPU temperature sensors,
                         // not any single core's reading.
-                        var hot = new CoreTempReading { Name = "CPU 核心最高", Celsius = maxCpu };
-                        list.Add(hot);
+                        list.Add(new CoreTempReading { Name = "CPU 核心最高", Celsius = maxCpu });
                         int rank = 0;
                         for (int i = 0; i < cpuCores.Count && rank < 3; i++)
                         {
@@ -367,7 +364,7 @@ namespace PcCleaner
         }
 
         /// <summary>
-        /// v1.7.5：路径去重 —— 去掉完全相同的路径、被父目录覆盖的子路径。
+        /// 路径去重 —— 去掉完全相同的路径、被父目录覆盖的子路径。
         /// 只保留「父」：存在 C:\Windows\Temp 时，去掉 C:\Windows\Temp\Foo。
         /// </summary>
         private static string[] DedupePaths(string[] paths)
@@ -403,13 +400,12 @@ namespace PcCleaner
         private static void Add(List<CleanTarget> list, string key, string name, string note,
             string[] paths, string[] patterns, bool defaultChecked, bool advanced)
         {
-            CleanTarget t = new CleanTarget
+            list.Add(new CleanTarget
             {
                 Key = key, Name = name, Note = note, Kind = TargetKind.Folder,
                 Paths = paths, Patterns = patterns,
                 DefaultChecked = defaultChecked, Advanced = advanced
-            };
-            list.Add(t);
+            });
         }
 
         // ---- 浏览器缓存：按 Profile 匹配，不碰 Cookie/书签/密码 ----

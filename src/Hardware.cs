@@ -342,26 +342,26 @@ namespace PcCleaner
                 // A negative value means the reading was not available; 0, 1 and above map to
                 // normal, warning and abnormal.
                 if (d.HealthStatus >= 0)
-                    Add(list, "损耗", "硬盘" + tag + "健康状态", d.HealthStatus == 0 ? "正常" : d.HealthStatus == 1 ? "警告" : "异常", d.HealthStatus == 0 ? (string)null : "⚠ 磁盘自报异常，请尽快备份");
+                    Add(list, "损耗", "硬盘" + tag + "健康状态", d.HealthStatus == 0 ? "正常" : d.HealthStatus == 1 ? "警告" : "异常", d.HealthStatus == 0 ? null : "⚠ 磁盘自报异常，请尽快备份");
                 if (d.PowerOnHours >= 0)
-                    Add(list, "损耗", "硬盘" + tag + "通电时间", Wear.HoursText(d.PowerOnHours), (string)null);
+                    Add(list, "损耗", "硬盘" + tag + "通电时间", Wear.HoursText(d.PowerOnHours), null);
                 if (d.Wear >= 0)
                     Add(list, "损耗", "硬盘" + tag + "已用寿命（SSD）", d.Wear + " %", d.Wear >= 80 ? "⚠ 磨损接近上限，建议备份并准备换盘" : "剩余 " + (100 - d.Wear) + "%");
                 if (d.Temperature > 0)
-                    Add(list, "损耗", "硬盘" + tag + "温度", d.Temperature + " °C", d.Temperature >= 55 ? "⚠ 温度偏高" : (string)null);
+                    Add(list, "损耗", "硬盘" + tag + "温度", d.Temperature + " °C", d.Temperature >= 55 ? "⚠ 温度偏高" : null);
                 if (d.ReadErrors >= 0 || d.WriteErrors >= 0)
-                    Add(list, "损耗", "硬盘" + tag + "累计错误", "读 " + (d.ReadErrors < 0 ? "—" : d.ReadErrors.ToString()) + " / 写 " + (d.WriteErrors < 0 ? "—" : d.WriteErrors.ToString()), (string)null);
+                    Add(list, "损耗", "硬盘" + tag + "累计错误", "读 " + (d.ReadErrors < 0 ? "—" : d.ReadErrors.ToString()) + " / 写 " + (d.WriteErrors < 0 ? "—" : d.WriteErrors.ToString()), null);
                 if (!d.HasReliability)
                     Add(list, "损耗", "硬盘" + tag + "寿命明细", "", granted ? "这块硬盘不提供寿命计数器（可通过「传感器」页查看它的温度/健康）" : "需要授权传感器：去「传感器」页点「启用 / 说明」授权后点「重新检测」");
             }
             BatteryWear bw = Wear.Battery();
             if (bw.Present) {
                 if (bw.CycleCount >= 0)
-                    Add(list, "损耗", "电池循环次数", bw.CycleCount + " 次", bw.CycleCount >= 800 ? "⚠ 已超过多数锂电的 800 次循环" : (string)null);
+                    Add(list, "损耗", "电池循环次数", bw.CycleCount + " 次", bw.CycleCount >= 800 ? "⚠ 已超过多数锂电的 800 次循环" : null);
                 if (bw.DesignCapacity > 0)
-                    Add(list, "损耗", "电池设计容量", bw.DesignCapacity + " mWh", (string)null);
+                    Add(list, "损耗", "电池设计容量", bw.DesignCapacity + " mWh", null);
                 if (bw.FullChargeCapacity > 0)
-                    Add(list, "损耗", "电池当前满充容量", bw.FullChargeCapacity + " mWh", bw.HealthPercent >= 0 ? "健康度 " + bw.HealthPercent + "%" : (string)null);
+                    Add(list, "损耗", "电池当前满充容量", bw.FullChargeCapacity + " mWh", bw.HealthPercent >= 0 ? "健康度 " + bw.HealthPercent + "%" : null);
             }
             // 综合分（取与「综合评分」页同一份数据）
             bool any = false;

@@ -92,8 +92,8 @@ namespace PcCleaner {
         }
 
         /// <summary>
-        /// Classifies by unit suffix only. Order matters: "°C", "RPM", "MHz" and the sizes don't
-        /// end in V, W or %. A unit like "KB/s" falls to "其他".
+        /// Classifies by unit suffix only. The order does not matter: "°C", "RPM", "MHz" and the
+        /// sizes don't end in V, W or %. A unit like "KB/s" falls to "其他".
         /// </summary>
         static string TypeOf(string value) {
             if (value.EndsWith("°C")) return "温度";
@@ -211,8 +211,7 @@ namespace PcCleaner {
         /// </summary>
         internal static object Parse(string s) {
             int i = 0;
-            object v = ParseValue(s, ref i);
-            return v;
+            return ParseValue(s, ref i);
         }
         static object ParseValue(string s, ref int i) {
             Skip(s, ref i);

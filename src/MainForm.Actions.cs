@@ -248,16 +248,13 @@ namespace PcCleaner
                     // 每测完一项就刷新一次列表与摘要。
                     try { this.BeginInvoke(refresh); } catch { }
                 }
-                // The total is copied into a separate local before it is captured by the final UI
-                // callback.
-                long total = defBytes;
                 this.BeginInvoke((Action)(() =>
                 {
                     UpdateListSizes();
                     UpdateSummary();
                     SetProgress(100);
-                    SetStatus("扫描完成，默认清理项合计 " + Util.Fmt(total));
-                    Log("扫描完成，默认勾选项合计 " + Util.Fmt(total));
+                    SetStatus("扫描完成，默认清理项合计 " + Util.Fmt(defBytes));
+                    Log("扫描完成，默认勾选项合计 " + Util.Fmt(defBytes));
                     Log("");
                 }));
             });
@@ -363,11 +360,10 @@ namespace PcCleaner
                         okCount++; doneBytes += measured;
                     }
                 }
-                long _donebytes = doneBytes;
                 BeginInvoke((Action)(() =>
                 {
                     MessageBox.Show(this,
-                        "本次共清理 " + okCount + " 项，合计释放 " + Util.Fmt(_donebytes) + "。",
+                        "本次共清理 " + okCount + " 项，合计释放 " + Util.Fmt(doneBytes) + "。",
                         "清理完成", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     // The timestamp write and list refresh run after the result box is closed, so
                     // the summary refreshes only once the user has dismissed it.

@@ -314,7 +314,7 @@ namespace PcCleaner
             card.Dock = DockStyle.Fill;
             // Every card except the first gets an 8 px left gap. The right margin is 0 for all
             // columns.
-            card.Margin = new Padding(col == 0 ? 0 : 8, 0, col == 2 ? 0 : 0, 0);
+            card.Margin = new Padding(col == 0 ? 0 : 8, 0, 0, 0);
             card.BackColor = Brand.Card;
             card.Paint += (s, e) =>
             {
@@ -350,7 +350,6 @@ namespace PcCleaner
             long total = 0;
             object gate = new object();
             int done = 0;
-            int count = chosen.Count;
             // At most three targets are measured at once. Each target's paths are summed without
             // the lock, and only the merge into total is locked.
             var opts = new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = 3 };
@@ -366,7 +365,7 @@ namespace PcCleaner
                     total += bytes;
                     done++;
                     // The callback runs inside the lock, so calls never overlap. done climbs from
-                    // 1 to count in the order targets finish, not in list order.
+                    // 1 to chosen.Count in the order targets finish, not in list order.
                     if (progress != null) progress(done);
                 }
             });

@@ -364,7 +364,7 @@ namespace PcCleaner
             if (lblHwScore == null) { return; }
             // Memory load and startup count are optional inputs. If either fails to read it counts
             // as 0 and scoring still runs.
-            int mem = 0; try { mem = (int)MemCleaner.Snapshot().LoadPercent; } catch { }
+            int mem = 0; try { mem = MemCleaner.Snapshot().LoadPercent; } catch { }
             int startups = 0; try { startups = StartupManager.Load().Count; } catch { }
             HealthResult r = HardwareInsight.Evaluate(prof, startups, mem);
             lblHwScore.Text = r.Score.ToString();

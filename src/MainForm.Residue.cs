@@ -91,11 +91,10 @@ namespace PcCleaner
                     Log((ok ? "已移入回收站：" : "移入回收站失败：") + c.Path);
                     if (ok) { gone.Add(c); freed += c.Bytes; }
                 }
-                long f = freed;
                 BeginInvoke((Action)(() =>
                 {
                     RemoveResidueRows(gone);
-                    SetStatus("已移入回收站 " + gone.Count + "/" + chosen.Count + " 个目录，约 " + Util.Fmt(f));
+                    SetStatus("已移入回收站 " + gone.Count + "/" + chosen.Count + " 个目录，约 " + Util.Fmt(freed));
                 }));
             });
         }

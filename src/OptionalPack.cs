@@ -149,7 +149,7 @@ namespace PcCleaner
                 try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12; }
                 catch { }
                 HttpWebRequest r = (HttpWebRequest)WebRequest.Create(Url);
-                r.UserAgent = "LORRONEX-Cleaner/" + AppInfo.VersionText;
+                r.UserAgent = Online.UserAgent;
                 r.Timeout = 30000; r.ReadWriteTimeout = 60000;
                 using (HttpWebResponse resp = (HttpWebResponse)r.GetResponse())
                 {

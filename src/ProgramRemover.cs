@@ -131,8 +131,7 @@ namespace PcCleaner
                     if (key == null) return;
                     foreach (string vn in key.GetValueNames())
                     {
-                        object vv = key.GetValue(vn);
-                        string cmd = vv as string; if (string.IsNullOrEmpty(cmd)) continue;
+                        string cmd = key.GetValue(vn) as string; if (string.IsNullOrEmpty(cmd)) continue;
                         if (cmd.ToLowerInvariant().IndexOf(dir.ToLowerInvariant(), StringComparison.Ordinal) < 0) continue;
                         var a = new AutoRef();
                         a.Kind = "注册表启动项"; a.KeyPath = hive + "\\" + sub; a.ValueName = vn;
@@ -243,8 +242,7 @@ namespace PcCleaner
                         using (RegistryKey k = key.OpenSubKey(sn))
                         {
                             if (k == null) continue;
-                            object ip = k.GetValue("ImagePath");
-                            string img = ip as string; if (string.IsNullOrEmpty(img)) continue;
+                            string img = k.GetValue("ImagePath") as string; if (string.IsNullOrEmpty(img)) continue;
                             if (img.ToLowerInvariant().IndexOf(dir.ToLowerInvariant(), StringComparison.Ordinal) < 0) continue;
                             var a = new AutoRef();
                             a.Kind = "服务"; a.ServiceName = sn;

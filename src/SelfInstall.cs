@@ -143,7 +143,7 @@ namespace PcCleaner
             bool inside = (running.TrimEnd('\\', '/') + "\\").StartsWith(dir.TrimEnd('\\', '/') + "\\", StringComparison.OrdinalIgnoreCase);
             if (inside && Environment.OSVersion.Platform == PlatformID.Win32NT)
             {
-                // The running exe cannot delete its own folder: cmd waits for this process to exit, then removes it.
+                // The running exe cannot delete its own folder: cmd waits 3 seconds for this process to exit, then removes it.
                 ProcessStartInfo psi = new ProcessStartInfo("cmd.exe", "/c timeout /t 3 /nobreak >nul & rmdir /s /q \"" + dir + "\"");
                 psi.UseShellExecute = false; psi.CreateNoWindow = true; psi.WorkingDirectory = Path.GetTempPath();
                 try { Process.Start(psi); Trace.Write("卸载: 退出后删除 " + dir); } catch (Exception ex) { Trace.Write("卸载: 安排删除失败: " + ex.Message); }

@@ -155,10 +155,9 @@ namespace PcCleaner
         private static long ParseNum(string v)
         {
             // 传感器读数形如 "59 °C"、"4529 RPM"、"932 GB"——去掉单位后解析。
-            string t = new string(v.ToCharArray());
             // Only these unit suffixes are stripped. Any other suffix makes parsing fail and
             // returns -1.
-            t = t.Replace("°C", "").Replace("RPM", "").Replace("GB", "").Replace("%", "").Trim();
+            string t = v.Replace("°C", "").Replace("RPM", "").Replace("GB", "").Replace("%", "").Trim();
             double d;
             if (double.TryParse(t, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d))
                 return (long)Math.Round(d);

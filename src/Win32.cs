@@ -3,8 +3,7 @@ namespace PcCleaner
     internal enum TargetKind { Folder, RecycleBin, Command }
 
     /// <summary>
-    /// Field order mirrors the native layouts, because these types are passed to native code by
-    /// value.
+    /// Field order mirrors the native layouts, because these types are passed to native code.
     /// </summary>
     internal struct LUID { internal uint LowPart; internal int HighPart; }
     internal struct LUID_AND_ATTRIBUTES { internal LUID Luid; internal uint Attributes; }

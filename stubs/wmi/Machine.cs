@@ -1,4 +1,4 @@
-// Stand-in for Windows WMI, part 2: the rows of each WMI class src/ queries, read at each query
+// Stand-in for Windows WMI, its data (Wmi.cs takes the queries): the rows of each WMI class src/ queries, read at each query
 // from this Linux machine (/etc/os-release, /proc, /sys). Values have the CIM types Windows gives
 // (uint32 counts, uint64 sizes, "yyyyMMddHHmmss.ffffff+MMM" dates). Not used on Windows.
 using System.Collections.Generic;
