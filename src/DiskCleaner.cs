@@ -751,7 +751,7 @@ namespace PcCleaner
             }
         }
 
-        // 兼容老调用点的重载（无进度回调）
+        // 不带进度回调的重载
 
         internal static long Walk(string path, bool delete)
         {

@@ -541,32 +541,31 @@ namespace PcCleaner
                 + (string.IsNullOrEmpty(it.Note) ? "" : it.Note + "\r\n\r\n") + "确定继续吗？";
             if (MessageBox.Show(this, msg, "确认清理 " + it.Name, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
 
-            SpaceItem target = it;
             RunAsync(() =>
             {
-                Log("清理：" + target.Path);
-                bool ok = ExecuteDetailClean(target, act, (string s) => LogRaw(s));
+                Log("清理：" + it.Path);
+                bool ok = ExecuteDetailClean(it, act, (string s) => LogRaw(s));
                 long after = 0;
                 try
                 {
                     // The size is measured again after cleaning; if that fails, after stays 0 and
                     // the whole previous size counts as freed.
-                    if (File.Exists(target.Path)) after = new FileInfo(target.Path).Length;
-                    else if (Directory.Exists(target.Path)) after = SpaceAnalyzer.DirSize(target.Path, 32);
+                    if (File.Exists(it.Path)) after = new FileInfo(it.Path).Length;
+                    else if (Directory.Exists(it.Path)) after = SpaceAnalyzer.DirSize(it.Path, 32);
                 }
                 catch { }
-                long freed = target.Bytes - after;
+                long freed = it.Bytes - after;
                 // Freed is clamped at 0 in case the item grew while it was being cleaned.
                 if (freed < 0) freed = 0;
                 this.BeginInvoke((Action)(() =>
                 {
-                    target.Bytes = after;
+                    it.Bytes = after;
                     // A failed clean that left data behind gets a verdict without the "已清理"
                     // prefix, so it stays cleanable and can be retried.
-                    target.Verdict = after > 0
+                    it.Verdict = after > 0
                         ? (ok ? "已清理（仍有残留 " + Util.Fmt(after) + "）" : "清理失败（被占用或权限不足，见日志）")
                         : "已清理";
-                    SpaceCategory cat = FindCategoryOf(target);
+                    SpaceCategory cat = FindCategoryOf(it);
                     if (cat != null)
                     {
                         cat.Bytes -= freed;
@@ -577,8 +576,8 @@ namespace PcCleaner
                     // list.
                     FillCategoryDetail(cat);
                     UpdateCleanItemButton();
-                    SetStatus((ok ? "已清理：" : "清理未完成：") + target.Name + "，释放 " + Util.Fmt(freed));
-                    Log((ok ? "清理完成：" : "清理未完成：") + target.Path + "，释放 " + Util.Fmt(freed));
+                    SetStatus((ok ? "已清理：" : "清理未完成：") + it.Name + "，释放 " + Util.Fmt(freed));
+                    Log((ok ? "清理完成：" : "清理未完成：") + it.Path + "，释放 " + Util.Fmt(freed));
                     Log("");
                 }));
             });

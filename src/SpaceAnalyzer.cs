@@ -239,9 +239,8 @@ internal static class SpaceAnalyzer
         // 必须含有盘符路径
         int c = s.IndexOf(":\\", StringComparison.Ordinal);
         if (c < 1) return;
-        // Rebuilds the string unchanged; the search for a closing quote below starts at index 1,
-        // so a quote in the first character is never treated as the end.
-        s = s.Substring(0, c + 2) + s.Substring(c + 2);
+        // The search for a closing quote below starts at index 1, so a quote in the first
+        // character is never treated as the end.
         // 有些字段是 "路径" 后面跟参数
         int q = s.IndexOf('"', 1); if (q > 0) s = s.Substring(0, q);
         // 去掉 DisplayIcon 的逗号图标号等
@@ -335,15 +334,13 @@ internal static class SpaceAnalyzer
         long othersSum = 0;
 
         // 根目录逐个读大小
-        int rk = 0;
         for (int r = 0; r < rootKids.Length; r++)
         {
             string name = System.IO.Path.GetFileName(rootKids[r]);
             // The depth of 64 is used only when the scan cache has no entry for this root.
             long sz = DirSize(rootKids[r], 64);
             top[name] = sz;
-            rk++;
-            if (progress != null) progress(35 + (int)(10.0 * rk / System.Math.Max(1, rootKids.Length)));
+            if (progress != null) progress(35 + (int)(10.0 * (r + 1) / System.Math.Max(1, rootKids.Length)));
             if (log != null) log("  扫描 " + name + " → " + Util.Fmt(sz));
             // 不是 Windows / Program Files / ProgramData / Users 的顶级目录归入「其他」
             if (!IsMainTop(name) && sz > 0)

@@ -232,7 +232,7 @@ namespace PcCleaner
         int HitTest(Point pt)
         {
             int padX = 14;
-            int xmax = Width - 14;
+            int xmax = Width - padX;
 
             int width = xmax - padX;
 

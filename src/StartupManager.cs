@@ -239,15 +239,15 @@ namespace PcCleaner
         /// Enabled items suggested as 「可禁用」, and the memory (working sets) their programs use right now —
         /// what stopping them at the next boot gives back. Returns how many startup items there are in all.
         /// </summary>
-        internal static int CountDisableable(out int count, out long bytes)
+        internal static int CountDisableable(out int disableable, out long bytes)
         {
-            count = 0; bytes = 0;
+            disableable = 0; bytes = 0;
             var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             List<StartupItem> all = Load();
             foreach (StartupItem it in all)
             {
                 if (!it.Enabled || it.Suggestion != "可禁用") continue;
-                count++;
+                disableable++;
                 try { names.Add(Path.GetFileNameWithoutExtension(ExePath(it.Command))); } catch { }
             }
             if (names.Count == 0) return all.Count;
