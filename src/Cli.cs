@@ -62,8 +62,8 @@ namespace PcCleaner
                         for (int i = 2; i < args.Length - 1; i++)
                             if (args[i] == "--strength") int.TryParse(args[i + 1], out strength);
                         // Clamps strength to 0..2, so "--strength 5" runs as 2 and "--strength -1"
-                        // as 0; an unparsable value leaves strength at 0 because TryParse writes 0 on
-                        // failure.
+                        // as 0; an unparsable value leaves strength at 0 because TryParse writes 0
+                        // on failure.
                         if (strength < 0) strength = 0; if (strength > 2) strength = 2;
                         sb.AppendLine("=== 内存清理（" + MemCleaner.StrengthName(strength) + "）===");
                         MemoryCleanReport rep = MemCleaner.Clean(delegate(string s) { sb.AppendLine("  " + s); }, strength);

@@ -320,8 +320,8 @@ namespace PcCleaner {
             if (!File.Exists(LastProfilePath)) return d;
             foreach (string line in File.ReadAllLines(LastProfilePath)) {
                 string[] f = line.Split('\t');
-                // Only the first two fields are read; later duplicate keys overwrite earlier ones. A value
-                // containing a tab would be cut off.
+                // Only the first two fields are read; later duplicate keys overwrite earlier ones.
+                // A value containing a tab would be cut off.
                 if (f.Length >= 2) d[f[0]] = f[1];
             }
             return d;

@@ -515,8 +515,8 @@ namespace PcCleaner
                 SetStatus("体检清理完成，释放约 " + recoveredMb + " MB · " + statusLine);
                 try
                 {
-                    // The usage record is written only when HasRoomForRecord(2) returns true. Any failure
-                    // in logging is swallowed so the cleanup result still stands.
+                    // The usage record is written only when HasRoomForRecord(2) returns true. Any
+                    // failure in logging is swallowed so the cleanup result still stands.
                     if (UsageLog.HasRoomForRecord(2))
                     {
                         // Garbage and Kinds both receive the progress text, and Kept is always

@@ -103,8 +103,8 @@ namespace PcCleaner
                     try { tabs.SelectedIndex = TAB_SENSOR; LoadSensors(); } catch { }
                 }
             };
-            // Buttons are laid out right to left in this array order, so btnReport ends up rightmost and
-            // btnSensor leftmost.
+            // Buttons are laid out right to left in this array order, so btnReport ends up
+            // rightmost and btnSensor leftmost.
             GradientButton[] btns = { btnReport, btnCopy, btnRedetect, btnSensor };
             int by = 30;
             // bar.Width is not final yet, so these positions are provisional. The Resize handler

@@ -309,8 +309,8 @@ namespace PcCleaner
         }
 
         /// <summary>
-        /// Adds 26 px after the rows to leave room for the hint line (2 px offset plus 18 px) and a 6 px margin. For
-        /// example, 5 rows give 72 + 135 + 26 = 233.
+        /// Adds 26 px after the rows to leave room for the hint line (2 px offset plus 18 px) and a
+        /// 6 px margin. For example, 5 rows give 72 + 135 + 26 = 233.
         /// </summary>
         internal static int PreferredHeight(int rows) { return 72 + rows * RowH + 26; }
     }

@@ -128,11 +128,11 @@ namespace PcCleaner.Tests
             try
             {
                 if (saved != null) File.Delete(path);
-                Assert.True(UsageLog.HasRoomForRecord(2));                    // new data folder: first run is recorded
+                Assert.True(UsageLog.HasRoomForRecord(2));             // new data folder: first run is recorded
                 UsageLog.Append(new UsageRecord { Time = DateTime.Now.AddHours(-3), Garbage = "1 MB" });
                 File.AppendAllText(path, "not a record\r\n");
                 UsageLog.Append(new UsageRecord { Time = DateTime.Now, Garbage = "a\tb", Kept = new List<string> { "x", "y" } });
-                Assert.True(UsageLog.HasRoomForRecord(2));                    // the old and the bad line don't count
+                Assert.True(UsageLog.HasRoomForRecord(2));             // the old and the bad line don't count
                 Assert.False(UsageLog.HasRoomForRecord(1));
                 UsageLog.Append(new UsageRecord { Time = DateTime.Now });
                 Assert.False(UsageLog.HasRoomForRecord(2));
